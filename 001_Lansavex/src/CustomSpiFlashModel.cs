@@ -1,0 +1,6 @@
+namespace Lansavex
+{
+  public class CustomSpiFlashModel
+  {
+  }
+}

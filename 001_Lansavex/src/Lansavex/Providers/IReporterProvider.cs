@@ -1,0 +1,10 @@
+using System;
+
+namespace Lansavex
+{
+    internal interface IReporterProvider
+    {
+        void InvokeRegisterReporterCallback(IntPtr pScanchainHandler, IntPtr callback);
+        void InvokeUnregisterReporterCallback(IntPtr pScanchainHandler);
+    }
+}

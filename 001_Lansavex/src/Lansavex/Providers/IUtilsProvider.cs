@@ -1,0 +1,7 @@
+namespace Lansavex
+{
+    internal interface IUtilsProvider
+    {
+        void InvokeUtilsEraseFpga(LansavexInstrument.LansavexHost lansavexHost, Utils.EraseType type);
+    }
+}

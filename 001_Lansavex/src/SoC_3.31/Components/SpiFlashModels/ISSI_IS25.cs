@@ -1,0 +1,9 @@
+namespace Lansavex.SpiFlashModels
+{
+    public class ISSI_IS25: GenericSpiFlashModel
+    {
+        public override void initAddSequence(SpiFlashProgrammer programmer)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lansavex.SpiFlashModels
+{
+    public class Intel_EPCQ: GenericSpiFlashModel
+    {
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace Lansavex.SpiFlashModels
+{
+    public class Machronix_MX25: GenericSpiFlashModel
+    {
+        public byte QuadPageProgramCmdCode => 0x38;
+    }
+}
