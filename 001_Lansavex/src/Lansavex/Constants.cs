@@ -98,7 +98,7 @@ namespace Lansavex
 		public static string LansavexDir { get { return "LANSAVEX_DIR"; } }
 		public static string Path { get { return "PATH"; } }
 		public static string DefaultPath { get { return ".\\"; } }
-		public static string PathSplitter { get { return ";"; } }
+		public static string PathSplitter { get { return System.IO.Path.PathSeparator.ToString(); } }
 		public static string IpLibrary { get { return "tesac.ipl"; } }
 		public static string SocLibrary { get { return "virtual.fbl"; } }
 		public static string DriverPrefix { get { return "Driver"; } }

@@ -46,6 +46,7 @@ namespace Lansavex
 			TestbusController[] controllersCopy = new TestbusController[controllers.Length];
 
 			// Calculate sum of TAP number
+			TapCount = 0;
 			for (int i = 0; i < controllers.Length; ++i)
 			{
 				controllersCopy[i] = controllers[i];
