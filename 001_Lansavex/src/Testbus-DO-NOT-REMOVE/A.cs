@@ -1,5 +1,11 @@
 using System;
 using System.Linq;
+using d = App.Licensing.LicenseBase;
+using j = App.Licensing.LicenseRecord;
+using i = App.Licensing.OnlineLicense;
+using J = App.Licensing.OfflineLicenseClient;
+using a = App.Licensing.FeatureInfo;
+using g = App.Licensing.ProductModel;
 
 namespace A
 {
@@ -37,19 +43,19 @@ namespace A
 			this.quiet = quiet;
 			d primary = new j();
 			bool valid;
-			if (!primary.c())
+			if (!primary.IsStored())
 			{
 				bool found;
 				bool unused;
-				i.A(out found, out unused);
+				i.IsAvailable(out found, out unused);
 				if (found)
 				{
 					primary = new i();
 				}
 			}
-			valid = primary.C();
-			this.source = ((valid && primary.F() && primary.B()) ? new J(primary) : primary);
-			if (!primary.F())
+			valid = primary.Refresh();
+			this.source = ((valid && primary.HasLicense() && primary.IsServerBound()) ? new J(primary) : primary);
+			if (!primary.HasLicense())
 			{
 				this.granted = false;
 				if (this.quiet)
@@ -64,12 +70,12 @@ namespace A
 			{
 				if (this.source != primary)
 				{
-					valid &= this.source.C();
+					valid &= this.source.Refresh();
 				}
-				this.notify(!this.source.F(), this.source.A(false));
-				if (primary.F())
+				this.notify(!this.source.HasLicense(), this.source.GetDescription(false));
+				if (primary.HasLicense())
 				{
-					this.granted = primary.I();
+					this.granted = primary.IsValid();
 				}
 				else
 				{
@@ -77,23 +83,23 @@ namespace A
 				}
 				if (this.source != primary)
 				{
-					if (this.source.F())
+					if (this.source.HasLicense())
 					{
-						this.granted = (this.IsGranted & this.source.I());
+						this.granted = (this.IsGranted & this.source.IsValid());
 					}
 					else
 					{
 						this.granted = false;
 					}
 				}
-				this.notify(!this.IsGranted, this.source.b(this.IsGranted));
+				this.notify(!this.IsGranted, this.source.GetStatusText(this.IsGranted));
 				if (this.IsGranted && valid)
 				{
 					return;
 				}
-				this.notify(true, this.source.m());
+				this.notify(true, this.source.LastError.ErrorString);
 				this.notify(true, ba.cw.D());
-				throw new Lansavex.LansavexException(this.source.m());
+				throw new Lansavex.LansavexException(this.source.LastError.ErrorString);
 			}
 		}
 
@@ -101,11 +107,11 @@ namespace A
 		{
 			if (this.IsGranted)
 			{
-				reportName(this.source.J());
-				reportValues(this.source.j(), this.source.K().ToArray<int>());
+				reportName(this.source.GetDeviceLibraryMask());
+				reportValues(this.source.GetHostGlobalId(), this.source.GetHostGlobalIds().ToArray<int>());
 				return;
 			}
-			if (!this.source.F())
+			if (!this.source.HasLicense())
 			{
 				if (this.quiet)
 				{
@@ -117,7 +123,7 @@ namespace A
 			}
 			else
 			{
-				throw new Lansavex.LansavexException(this.source.m());
+				throw new Lansavex.LansavexException(this.source.LastError.ErrorString);
 			}
 		}
 
@@ -130,29 +136,29 @@ namespace A
 					.Substring(type.Name.Length + 1);
 				return resolve(value);
 			}
-			if (!this.source.F())
+			if (!this.source.HasLicense())
 			{
 				return resolve(null);
 			}
 			g feature = ResolveFeature(type);
 			a granted = null;
-			if (!this.source.A(feature, ref granted) || !this.IsGranted)
+			if (!this.source.TryGetFeature(feature, ref granted) || !this.IsGranted)
 			{
 				this.ThrowNotGranted(feature);
 			}
-			return resolve(granted.e());
+			return resolve(granted.GetLimit());
 		}
 
 		internal int gb(g feature, Lansavex.LansavexInstrument.LansavexHost host, Func<int> action)
 		{
-			if (this.source.F())
+			if (this.source.HasLicense())
 			{
 				a granted = null;
-				if (!this.source.A(feature, ref granted) || !this.IsGranted)
+				if (!this.source.TryGetFeature(feature, ref granted) || !this.IsGranted)
 				{
 					this.ThrowNotGranted(feature);
 				}
-				if (!new Lansavex.InstrumentProvider(this).InvokeCheckTargetDevice(host, granted.e()))
+				if (!new Lansavex.InstrumentProvider(this).InvokeCheckTargetDevice(host, granted.GetLimit()))
 				{
 					this.ThrowNotGranted(feature);
 				}
@@ -193,7 +199,7 @@ namespace A
 		
 		private void ThrowNotGranted(g feature)
 		{
-			throw new Lansavex.LansavexException(ba.cw.F() + feature.ToString() + ba.cw.f() + this.source.H());
+			throw new Lansavex.LansavexException(ba.cw.F() + feature.ToString() + ba.cw.f() + this.source.GetLicenseTypeName());
 		}
 
 		[AttributeUsage(AttributeTargets.Class)]

@@ -512,7 +512,6 @@ namespace Lansavex
             //Handle to license and related components
             lc = new A.A((isError, msg) => Reporter.Report(A.A.fx, isError ? 512 : 0, msg), isEvaluationEdition);
 
-            if (lc.gb())
             { lc.gb(dlbMask => provider.InvokeDeviceLibraryInit(dlbMask), (cpId, cpIds) => provider.InvokeSetLansavexHostGlobals(cpId, cpIds)); }
             
             _aliases = new Dictionary<String, DeviceLocation>();
