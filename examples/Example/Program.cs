@@ -1,7 +1,8 @@
 using System;
 using Lansavex;
 
-// Opens the null controller, describes a board with one FPGA, checks its chain, detects it.
+// Opens the null controller, describes a board with one FPGA, checks and detects its chain,
+// then tests a connection between two of the FPGA's pins with PinTouch.
 class Program
 {
     static void Main()
@@ -14,6 +15,11 @@ class Program
 
             new TestbusDetector(controller).DetectAll(out var report);
             Console.Write(report);
+
+            using (var pins = new PinTouch(testbus))
+            {
+                Console.WriteLine("LOOP_A -> LOOP_B connected: " + pins.TestConnection("U1.LOOP_A", "U1.LOOP_B"));
+            }
         }
     }
 }

@@ -109,7 +109,7 @@ void board_settle(ChainDevice *device);
 ChainDevice *host_device(Host *host);
 
 /* One IP core slot of a device: the state an instrument keeps on it. */
-enum { IP_UART, IP_I2C, IP_DIRECTCOMM, IP_FLASH, IP_VIDEO, IP_ETHERNET, IP_STRESS, IP_BERT,
+enum { IP_CORE, IP_UART, IP_I2C, IP_DIRECTCOMM, IP_FLASH, IP_VIDEO, IP_ETHERNET, IP_STRESS, IP_BERT,
        IP_MEMTEST, IP_RF, IP_PDN, IP_EMU, IP_BOOTSPI, IP_ADC };
 void *ip_state(Host *host, int slot, int size);
 

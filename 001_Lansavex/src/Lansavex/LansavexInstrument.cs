@@ -49,7 +49,7 @@ namespace Lansavex
         /// <param name="disposing"></param>
         protected override void Dispose(bool disposing)
         {
-            Dispose();
+            base.Dispose(disposing);
 
             for (var scanchain = 0; scanchain < Hosts.Length; scanchain++)
             {

@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Tftp.Net;
 using System.Runtime.CompilerServices;
-using Elnonor;
-using PLUSManaged;
-using Evdetec;
 using System.Windows.Forms;
 
 namespace Lansavex

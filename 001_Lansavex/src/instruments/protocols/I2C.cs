@@ -218,7 +218,7 @@ namespace Lansavex
 
             regData = null;
 
-            bool readReq = size == 1 && regAddress == -1;
+            bool readReq = regAddress == -1;
             if (!ResetAndCheckPullups(_scHandler, _scIdx))
                 return false;
 

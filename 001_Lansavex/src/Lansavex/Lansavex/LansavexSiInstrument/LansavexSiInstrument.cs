@@ -25,7 +25,7 @@ namespace Lansavex
             InitializeMultipleLansavexSiInstruments(instrumentFeatures, new[] { instrumentLocator });
         }
 
-        private protected void InitializeMultipleLansavexSiInstruments(string instrumentFeatures, Testbus.InstrumentLocator[] instrumentLocators)
+        private protected void InitializeMultipleLansavexSiInstruments(string instrumentFeatures, params Testbus.InstrumentLocator[] instrumentLocators)
         {
             // Throw exception if IP library is not defined
             EnsureIpLibraryDefined();
@@ -121,7 +121,7 @@ namespace Lansavex
                 // Search for the (only) host with instrumentation
                 for (var c = 0; c < Hosts.Length; c++)
                 {
-                    for (var d = 0; d < Hosts.Length; d++)
+                    for (var d = 0; d < Hosts[c].Length; d++)
                     {
                         if (Hosts[c][d] != null)
                         {

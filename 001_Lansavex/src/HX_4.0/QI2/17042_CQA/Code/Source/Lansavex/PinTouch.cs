@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using ApolloLib;
-using LansavexInstrument.Interface;
-using QATests;
 
 namespace Lansavex
 {
