@@ -108,13 +108,13 @@ namespace Lansavex
             BufferWriteTimeout = bufferMaxPageNumber * FlashModel.PageWriteTimeout;
             InitializeLansavexSiInstrument(spiFlashFeatures, flashLocator);
             ResolveInstrumentLocation(spiFlashFeatures, flashLocator);
+            isInitDone = true;
             FlashModel.initAddSequence(this);
             if ((FlashModel.Is4ByteAddressingModeByDefault) && (AddressByteMode != AddressMode._4_BYTE))
             {
                 // If Flash is 4 BYTE Device and AddressByteMode is not set to 4 byte, Exit 4-byte mode
                 SendRawCommand(FlashModel.Exit4ByteAddressCmdCode);
             }
-            isInitDone = true;
         }
 
         /// <summary>
@@ -213,6 +213,7 @@ namespace Lansavex
         {
             CheckInit();
             byte[] data = GetFileData(pathToFile, fileOffset, byteCount);
+            data = data.Concat(Enumerable.Repeat((byte)0xFF, (int)((FlashModel.PageSize - data.Length % FlashModel.PageSize) % FlashModel.PageSize))).ToArray();
             Wait4Cmd(CmdTimeout);
 
             SetAddressMode();
