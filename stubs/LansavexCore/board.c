@@ -362,12 +362,16 @@ ChainDevice *host_device(Host *host)
     return device_at(host->handler->scanchains[host->scanchainIndex], host->deviceIndex);
 }
 
-void *ip_state(Host *host, int slot, int size)
+void *device_state(ChainDevice *device, int slot, int size)
 {
-    ChainDevice *device = host_device(host);
     if (device->ip[slot] == NULL)
         device->ip[slot] = calloc(1, size);
     return device->ip[slot];
+}
+
+void *ip_state(Host *host, int slot, int size)
+{
+    return device_state(host_device(host), slot, size);
 }
 
 /* ---- direct scans ---- */

@@ -10,6 +10,7 @@
 
 typedef struct IpCore {
     char features[64];
+    ChainDevice *peer;
     int level, uart, jtag, heartbeat;
     char debug[4096];
 } IpCore;
@@ -90,9 +91,10 @@ int PreloadLansavexSiInstrumentStatics(Host *host, int otherCount, Host **others
     return host->siInitialized ? 0 : -1;
 }
 
+/* Instruments activated together are linked: each one's peer is the first of the others. */
 int ActivateLansavexSiInstrument(Host *host, int otherCount, Host **others)
 {
-    (void)otherCount; (void)others;
+    ip_core(host)->peer = otherCount > 0 ? host_device(others[0]) : NULL;
     if (!host->siInitialized)
         return -1;
     debug_line(host, "IP %s active\n", ip_core(host)->features);
@@ -131,6 +133,12 @@ int QueryLansavexSiIpConfig(Host *host, int *levelsMask, int *levels, int32_t *u
     *jtag = core->jtag;
     *heartbeat = core->heartbeat;
     return 0;
+}
+
+ChainDevice *ip_peer(Host *host)
+{
+    ChainDevice *peer = ip_core(host)->peer;
+    return peer != NULL ? peer : host_device(host);
 }
 
 /* Hands out the debug output in pieces; an empty string when all is read. */

@@ -112,5 +112,8 @@ ChainDevice *host_device(Host *host);
 enum { IP_CORE, IP_UART, IP_I2C, IP_DIRECTCOMM, IP_FLASH, IP_VIDEO, IP_ETHERNET, IP_STRESS, IP_BERT,
        IP_MEMTEST, IP_RF, IP_PDN, IP_EMU, IP_BOOTSPI, IP_ADC };
 void *ip_state(Host *host, int slot, int size);
+/* instrument.c: the device whose instrument was activated together with the host's, else its own */
+ChainDevice *ip_peer(Host *host);
+void *device_state(ChainDevice *device, int slot, int size);
 
 #endif

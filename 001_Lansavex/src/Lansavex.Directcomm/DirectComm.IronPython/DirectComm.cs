@@ -1,5 +1,3 @@
-using Lansavex.Staf;
-
 namespace Lansavex
 {
     // DON'T REMOVE those comments mantioned in the following region

@@ -189,8 +189,7 @@ namespace Lansavex
             foreach (var cmd in commands)
             {
                 ValidateRegAddress(cmd._regAddr);
-                AddI2cCommand(Command.Write(SplitRegAddr(cmd._regAddr)));
-                AddI2cCommand(Command.Write(cmd._data));
+                AddI2cCommand(Command.Write(SplitRegAddr(cmd._regAddr).Concat(cmd._data).ToArray()));
             }
 
             _provider.InvokeI2cSmbusExecuteCmdSequence(_lansavexHost, _info._instrumentIndex, out int status);

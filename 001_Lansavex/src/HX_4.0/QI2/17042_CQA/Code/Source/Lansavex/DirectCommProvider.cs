@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using LansavexInstrument;
+using static Lansavex.LansavexInstrument;
 
 namespace Lansavex
 {
