@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Lansavex.Staf;
 using System.Runtime.InteropServices;
 
 namespace Lansavex
