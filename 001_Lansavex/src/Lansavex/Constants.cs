@@ -60,7 +60,7 @@ namespace Lansavex
 		public static string OptionValue { get { return "="; } }
 		public static string OptionDevice { get { return "."; } }
 		public static string OptionMgtEnumeration { get { return ","; } }
-		public static string FolderName { get { return "\\"; } }
+		public static string FolderName { get { return System.IO.Path.DirectorySeparatorChar.ToString(); } }
 		public static string FilenameExtension { get { return "."; } }
 		public static string Ddr4CtModeLocation { get { return "="; } }
 		public static string RfSocDacAdcDelimiter { get { return "__"; } }

@@ -3,6 +3,9 @@ using System.Runtime.InteropServices;
 
 namespace Lansavex
 {
+    /// <summary>
+	/// Interface to the video functions.
+	/// </summary>
 	interface IVideoProvider
 	{
         void InvokeVideoQueryInfo(

@@ -1,6 +1,6 @@
 namespace Lansavex
 {
-    [DestinationEnum(typeof(Uart))]
+    [A.A.ci(typeof(Uart))]
     public class VideoLink : LansavexSiInstrument
     {
         private readonly IVideoProvider _provider;
@@ -26,6 +26,7 @@ namespace Lansavex
 
             this.VideoOut = new VideoLinkPort(provider, lansavexHostOut, videoOutLocator);
             this.VideoIn = new VideoLinkPort(provider, lansavexHostIn, videInLocator);
+            this.VideoIn.TestPatterns = this.VideoOut.TestPatterns;
         }
 
         internal VideoLink(IVideoProvider provider, Testbus testbus, IInstrumentProvider instrumentProvider, IReporterProvider reporterProvider, string videoOutLocation, string videoInLocation)
@@ -41,6 +42,7 @@ namespace Lansavex
 
             this.VideoOut = new VideoLinkPort(provider, testbus, instrumentProvider, reporterProvider, lansavexHostOut, videoOutLocator);
             this.VideoIn = new VideoLinkPort(provider, testbus, instrumentProvider, reporterProvider, lansavexHostIn, videInLocator);
+            this.VideoIn.TestPatterns = this.VideoOut.TestPatterns;
         }
 
         private Video VideoOut { get; set; }

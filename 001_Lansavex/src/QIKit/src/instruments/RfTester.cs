@@ -1,7 +1,8 @@
 using System;
 using System.Linq;
+using System.Numerics;
 using DSPLib;
-using Testbus;
+using static Lansavex.Testbus;
 
 namespace Lansavex
 {
@@ -239,7 +240,7 @@ namespace Lansavex
                     + Splitters.FolderName
                     + ((src == null) ? "" : (src + Splitters.RfSocDacAdcDelimiter))
                     + dest
-                    + Extensions.Png;
+                    + EyeImage.Extension;
             else
                 return null;
         }

@@ -1,6 +1,6 @@
 namespace Lansavex
 {
-    [DestinationEnum(typeof(Uart))]
+    [A.A.ci(typeof(Uart))]
     internal class VideoLinkPort : Video
     {
         protected internal int videoInstrumentIndex = -1;
