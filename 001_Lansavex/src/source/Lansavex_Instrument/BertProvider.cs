@@ -8,9 +8,9 @@ namespace Lansavex
     /// </summary>
     internal class BertProvider : IBertProvider
     {
-        private readonly ILogController lc;
+        private readonly A.A lc;
 
-        internal BertProvider(ILogController lc)
+        internal BertProvider(A.A lc)
         {
             this.lc = lc;
         }
@@ -294,8 +294,8 @@ namespace Lansavex
             {
                 bertMaxPointValueResult = 0;
 
-                result = lc.LogCall(
-                    Logarithmic.BertEyeMask,
+                result = lc.gb(
+                    App.Licensing.ProductModel.BertEyeMask,
                     lansavexHost,
                     () => BertEyeFetch(lansavexHost._host, rxId, out bertMaxPointValueResult, points)
                 );

@@ -7,9 +7,9 @@ namespace Lansavex
 {
     internal class MemTesterProvider : IMemTesterProvider
     {
-        private readonly Core lc;
+        private readonly A.A lc;
 
-        internal MemTesterProvider(Core lc)
+        internal MemTesterProvider(A.A lc)
         {
             this.lc = lc;
         }
@@ -117,7 +117,7 @@ namespace Lansavex
             int result;
             try
             {
-                result = lc.MonitoredCall(FunctionId.MemMargin, lansavexHost,
+                result = lc.gb(App.Licensing.ProductModel.MemMargin, lansavexHost,
                     () => MemTestRunMarginTest(lansavexHost._host, instrumentId, points, iterations)
                 );
             }
