@@ -107,6 +107,8 @@ int board_pin_index(const char *name, int byPort);
 void board_device_init(ChainDevice *device);
 void board_settle(ChainDevice *device);
 ChainDevice *host_device(Host *host);
+Host *CreateLansavexHost(ScanchainHandler *handler, int scanchainIndex, int targetIndex);
+void DisposeLansavexHost(Host *host);
 
 /* One IP core slot of a device: the state an instrument keeps on it. */
 enum { IP_CORE, IP_UART, IP_I2C, IP_DIRECTCOMM, IP_FLASH, IP_VIDEO, IP_ETHERNET, IP_STRESS, IP_BERT,

@@ -82,7 +82,7 @@ namespace Lansavex
 
         protected override void Dispose(bool disposing)
         {
-            Dispose();
+            base.Dispose(disposing);
 
             InvokeOnAllHosts(host => _provider.InvokeDisposeQitosHost(host));
 

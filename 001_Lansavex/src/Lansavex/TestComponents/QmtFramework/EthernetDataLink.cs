@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using A.CommonLib;
+using static Lansavex.TosStatus;
 using System.IO;
 
 namespace Lansavex

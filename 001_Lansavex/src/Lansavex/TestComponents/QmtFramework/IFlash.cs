@@ -1,5 +1,4 @@
 using System;
-using A.CommonLib;
 
 namespace Lansavex
 {

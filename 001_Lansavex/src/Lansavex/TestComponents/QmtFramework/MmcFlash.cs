@@ -1,5 +1,3 @@
-using A.CommonLib;
-
 namespace Lansavex
 {
     internal class MmcFlash : AbstractFlash

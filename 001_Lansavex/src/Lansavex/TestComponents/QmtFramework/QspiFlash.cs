@@ -1,5 +1,4 @@
 using System.Linq;
-using A.CommonLib;
 
 namespace Lansavex
 {

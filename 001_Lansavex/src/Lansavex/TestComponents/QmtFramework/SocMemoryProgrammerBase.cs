@@ -1,8 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using A.Lansavex;
-using A.CommonLib;
+using static Lansavex.TosStatus;
 
 namespace Lansavex
 {

@@ -1,17 +1,15 @@
-using Testbus;
-
 namespace Lansavex
 {
     public class DirectEmu : EmuInstrument
     {
         private readonly QitosHost host;
         private readonly string target;
-        public DirectEmu(Testbus.Testbus testbus, string target) : base(testbus)
+        public DirectEmu(Testbus testbus, string target) : base(testbus)
         {
             this.target = target;
             host = GetQitosHost(target);
         }
-        internal DirectEmu(IEmuInstrumentProvider provider, Testbus.Testbus testbus, IInstrumentProvider instrumentProvider, IReporterProvider reporterProvider, string target) : base(provider, testbus, instrumentProvider, new ReportHandler(reporterProvider, testbus.Reporter))
+        internal DirectEmu(IEmuInstrumentProvider provider, Testbus testbus, IInstrumentProvider instrumentProvider, IReporterProvider reporterProvider, string target) : base(provider, testbus, instrumentProvider, new ReportHandler(reporterProvider, testbus.Reporter))
         {
             this.target = target;
             host = GetQitosHost(target);
