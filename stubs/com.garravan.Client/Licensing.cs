@@ -95,7 +95,7 @@ namespace com.garravan.Client.Licensing {
         public bool LoadFile(string path) {
             fields.Clear();
             if (!File.Exists(path)) {
-                LastError = new LicenseError(LicenseError.NotFound, "No licence is stored at " + path + ".");
+                LastError = new LicenseError(LicenseError.NotFound, "No licence is stored.");
                 return false;
             }
             return Load(File.ReadAllText(path));
