@@ -76,6 +76,10 @@ namespace Lansavex.Tests
             testbus.DefineHoldValue("U1.@27", true);
             pins.Read("U1.#B2", out var releasedByCell);
             Assert.True(releasedByCell);
+            testbus.DefineHoldValue("U1.IO_5", false, false);
+            pins.Write("U1.IO_5", false);
+            pins.Read("U1.IO_5", out var heldReleased);
+            Assert.True(heldReleased);
         }
 
         [Fact]

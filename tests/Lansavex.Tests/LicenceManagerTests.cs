@@ -16,32 +16,61 @@ namespace Lansavex.Tests
             return (T)form.Controls.Find(name, true).Single();
         }
 
-        /// <summary>Runs the action; the modal window it opens is closed, and its text (a message box's message) returned.</summary>
-        static string Modal(Action action, out Form modal)
+        /// <summary>Runs the action; the modal window it opens is answered (closed by default), and its text (a message box's message) returned.</summary>
+        static string Modal(Action action, out Form modal, Action<Form> answer = null)
         {
             Form seen = null;
             string text = null;
-            var timer = new Timer { Interval = 20 };
+            Exception failure = null;
+            var ticks = 0;
+            var timer = new Timer { Interval = 50 };
             timer.Tick += (sender, e) =>
             {
-                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
-                if (form == null)
+                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible);
+                if (form == null || ++ticks < 3)
                     return;
-                timer.Stop();
+                if (seen != null)
+                {
+                    failure = new InvalidOperationException("Unexpected window: " + form.Text);
+                    form.Close();
+                    return;
+                }
                 seen = form;
                 text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form) as string ?? form.Text;
-                form.Close();
+                try
+                {
+                    (answer ?? (f => f.Close()))(form);
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                    form.Close();
+                }
             };
             timer.Start();
             action();
             timer.Dispose();
             modal = seen;
+            if (failure != null)
+                throw failure;
             return text;
         }
 
         static string Modal(Action action)
         {
             return Modal(action, out _);
+        }
+
+        /// <summary>Answers a file dialog: the path typed over its proposed file name, then its Save or Open button.</summary>
+        static Action<Form> Choose(string proposed, string path, string button)
+        {
+            return dialog =>
+            {
+                Func<Control, System.Collections.Generic.IEnumerable<Control>> all = null;
+                all = control => new[] { control }.Concat(control.Controls.Cast<Control>().SelectMany(all));
+                all(dialog).OfType<ComboBox>().First(box => box.Text == proposed).Text = path;
+                all(dialog).OfType<Button>().First(b => b.Text == button).PerformClick();
+            };
         }
 
         [Fact]
@@ -115,9 +144,13 @@ namespace Lansavex.Tests
                 var request = Find<TextBox>(form, "requestTextBox").Text;
                 Assert.Contains("LicenseID=12", request);
                 Assert.Contains("ComputerName=" + Environment.MachineName, request);
-                Assert.True(Find<Button>(form, "saveRequestButton").Enabled);
+                var folder = VideoRfPdnTests.Folder();
+                Assert.Equal("Save request", Modal(() => Find<Button>(form, "saveRequestButton").PerformClick(), out _, Choose("request.req", Path.Combine(folder, "request.req"), "Save")));
+                Assert.Equal(request, File.ReadAllText(Path.Combine(folder, "request.req")));
+                File.WriteAllText(Path.Combine(folder, "response.rsp"), "LicenseID=12\nSignature=00");
+                Modal(() => Find<Button>(form, "loadResponseButton").PerformClick(), out _, Choose("response.rsp", Path.Combine(folder, "response.rsp"), "Open"));
+                Assert.Equal("LicenseID=12\nSignature=00", Find<TextBox>(form, "responseTextBox").Text);
 
-                Find<TextBox>(form, "responseTextBox").Text = "LicenseID=12\nSignature=00";
                 Assert.Equal("The activation failed: The response does not verify against this computer's request.", Modal(() => Find<Button>(form, "activateButton").PerformClick()));
                 Assert.False(new LicenseRecord().IsStored());
             }

@@ -66,16 +66,6 @@ namespace Lansavex.Tests
         }
 
         [Fact]
-        public void HoldsAPinByPinPortAndCell()
-        {
-            var testbus = new Testbus(new[] { "U1:XC7A35T" }, new TestbusController());
-            testbus.DefineHoldValue("U1.#A1", true);
-            testbus.DefineHoldValue("U1.LOOP_B", false);
-            testbus.DefineHoldValue("U1.@10", true);
-            testbus.DefineHoldValue("IO_5", true, false);
-        }
-
-        [Fact]
         public void FindsSimilarDevices()
         {
             Testbus.FindSimilarDevices("xczu", out var similar);
