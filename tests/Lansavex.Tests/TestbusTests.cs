@@ -42,6 +42,7 @@ namespace Lansavex.Tests
 
             var duplicate = Assert.Throws<LansavexException>(() => new Testbus(new[] { "U1:XC7A35T", "U1:EP4CE22" }, new TestbusController()));
             Assert.Contains("Duplicate device alias -> \"U1\"", duplicate.Message);
+            Assert.Throws<LansavexException>(() => new Testbus(new[] { "U1:8", "U1:XC7A35T" }, new TestbusController()));
 
             var testbus = new Testbus(new[] { "U1:XC7A35T", "U2:EP4CE22" }, new TestbusController());
             var location = Assert.Throws<LansavexException>(() => testbus.DefineHoldValue("U1-LOOP_A", true));

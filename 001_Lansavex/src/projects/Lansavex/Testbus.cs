@@ -581,6 +581,7 @@ namespace Lansavex
                         {
                             _provider.InvokeScanchainAddDeviceByIrLength(scanchainPtr, irLength);
                             scanchainHuman.Add(deviceName);
+                            AddDeviceAlias(deviceName, deviceAlias, new DeviceLocation(scanchainIndex, deviceIndex));
                             deviceIndex++;
                         }
                         else
