@@ -53,12 +53,12 @@ namespace App.Licensing {
         public abstract string GetLicenseTypeName();
 
         public bool IsStored() {
-            return File.Exists(new LicenseStore().GetLicensePath(Kind));
+            return File.Exists(LicenseStore.GetLicensePath(Kind));
         }
 
         public virtual bool Refresh() {
             error = null;
-            return license.LoadFile(new LicenseStore().GetLicensePath(Kind));
+            return license.LoadFile(LicenseStore.GetLicensePath(Kind));
         }
 
         public bool HasLicense() {
@@ -97,7 +97,7 @@ namespace App.Licensing {
         }
 
         public string GetExtraInfo() {
-            return GetLicenseTypeName() + " stored in " + new LicenseStore().GetLicensePath(Kind);
+            return GetLicenseTypeName() + " stored in " + LicenseStore.GetLicensePath(Kind);
         }
 
         public string GetTypeText() {
@@ -181,7 +181,7 @@ namespace App.Licensing {
                 return false;
             }
             Directory.CreateDirectory(LicenseStore.Folder);
-            File.WriteAllText(new LicenseStore().GetLicensePath(Kind), licenseText);
+            File.WriteAllText(LicenseStore.GetLicensePath(Kind), licenseText);
             return Refresh();
         }
     }

@@ -27,7 +27,7 @@ namespace App.Licensing {
             Server = lines.Length > 2 ? lines[2] : "";
         }
 
-        public string GetLicensePath(string kind) {
+        public static string GetLicensePath(string kind) {
             return Path.Combine(Folder, kind + ".lic");
         }
 
