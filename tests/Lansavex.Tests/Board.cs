@@ -3,6 +3,13 @@ namespace Lansavex.Tests
     /// <summary>A testbus on the null controller; its reports go to the string reporter.</summary>
     internal static class Board
     {
+        /// <summary>The whole test run keeps the licence store in a temporary folder: under Mono the application data folder follows XDG_CONFIG_HOME.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void KeepTheLicenceStoreInATemporaryFolder()
+        {
+            System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", VideoRfPdnTests.Folder());
+        }
+
         internal static Testbus Open(StringReporter reporter, params string[] devices)
         {
             Testbus testbus = null;
@@ -16,5 +23,13 @@ namespace Lansavex.Tests
         {
             return Open(new StringReporter(), devices);
         }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>net48 lacks the attribute that marks a module initializer; the compiler takes it by name.</summary>
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
     }
 }

@@ -131,6 +131,8 @@ namespace Lansavex.Tests
             ddr.MapMemoryOutputs(outputs.Select((name, i) => name + "=U1.IO_" + (32 + i)).ToArray());
             ddr.MapMemoryIO(outputs.Take(4).Select((name, i) => name + "=U1.IO_" + (32 + i)).ToArray());
             Assert.Throws<LansavexException>(() => ddr.MapMemoryInputs(new[] { "DQ0=U1.IO_1" }));
+            Assert.Throws<LansavexException>(() => ddr.MapMemoryInputs(new[] { "A1" }));
+            Assert.Throws<LansavexException>(() => ddr.MapMemoryOutputs(new[] { "DQ0" }));
 
             var printed = TestbusTests.Console(() => Assert.False(ddr.TestConnectivity()));
             Assert.Contains("U1.IO_40\t\t11111111 ", printed);

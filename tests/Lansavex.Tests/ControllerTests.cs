@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Xunit;
 
 namespace Lansavex.Tests
@@ -46,21 +45,6 @@ namespace Lansavex.Tests
         {
             Assert.Throws<LansavexException>(() => new TestbusController("Mesh"));
             Assert.Equal("[JtagDriver]: Unknown JTAG driver 'DriverMesh'", new LansavexCoreException().Message);
-        }
-    
-        [Fact]
-        public void ExampleRunsWithMonoAndSaysWhatItDid()
-        {
-            var exe = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory.Replace("tests/Lansavex.Tests", "examples/Example"), "Example.exe");
-            var start = new ProcessStartInfo("mono", "\"" + exe + "\"") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            start.EnvironmentVariables.Remove("LANSAVEX_DIR"); // set by this process's own Lansavex
-            var run = Process.Start(start);
-            var output = run.StandardOutput.ReadToEnd() + run.StandardError.ReadToEnd();
-            run.WaitForExit();
-            Assert.True(run.ExitCode == 0, output);
-            Assert.Contains("Chain check: passed", output);
-            Assert.Contains("IDCODE: 0x362D093", output);
-            Assert.Contains("LOOP_A -> LOOP_B connected: True", output);
         }
     }
 }

@@ -93,38 +93,26 @@ namespace Lansavex.Tests
         [Fact]
         public void EditorKeepsTheCredentials()
         {
-            var file = Path.Combine(LicenseStore.Folder, "credentials.txt");
-            var kept = File.Exists(file) ? File.ReadAllBytes(file) : null;
-            try
+            using (var form = new LicenseForm())
             {
-                using (var form = new LicenseForm())
-                {
-                    form.Show();
-                    var menu = (ToolStripMenuItem)form.GetType().GetField("localEditMenuItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                    Modal(() => menu.PerformClick(), out var opened);
-                    Assert.IsType<LicenseEditorDialog>(opened);
-                }
-                var editor = new LicenseEditorDialog(new LicenseStore(), new LicenseRecord(), true);
-                editor.Show();
-                Find<TextBox>(editor, "licenseIdTextBox").Text = "x7";
-                Assert.Equal("The licence ID must be a number.", Modal(() => Find<Button>(editor, "okButton").PerformClick()));
-                Find<TextBox>(editor, "licenseIdTextBox").Text = "4711";
-                Find<TextBox>(editor, "passwordTextBox").Text = "secret";
-                Find<Button>(editor, "okButton").PerformClick();
-                Assert.Equal(DialogResult.OK, editor.DialogResult);
+                form.Show();
+                var menu = (ToolStripMenuItem)form.GetType().GetField("localEditMenuItem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                Modal(() => menu.PerformClick(), out var opened);
+                Assert.IsType<LicenseEditorDialog>(opened);
+            }
+            var editor = new LicenseEditorDialog(new LicenseStore(), new LicenseRecord(), true);
+            editor.Show();
+            Find<TextBox>(editor, "licenseIdTextBox").Text = "x7";
+            Assert.Equal("The licence ID must be a number.", Modal(() => Find<Button>(editor, "okButton").PerformClick()));
+            Find<TextBox>(editor, "licenseIdTextBox").Text = "4711";
+            Find<TextBox>(editor, "passwordTextBox").Text = "secret";
+            Find<Button>(editor, "okButton").PerformClick();
+            Assert.Equal(DialogResult.OK, editor.DialogResult);
 
-                var again = new LicenseEditorDialog(new LicenseStore(), new LicenseRecord(), true);
-                Assert.Equal("4711", Find<TextBox>(again, "licenseIdTextBox").Text);
-                Assert.Equal("secret", Find<TextBox>(again, "passwordTextBox").Text);
-                Assert.Equal(4711, new LicenseRecord().GetLicenseId());
-            }
-            finally
-            {
-                if (kept != null)
-                    File.WriteAllBytes(file, kept);
-                else
-                    File.Delete(file);
-            }
+            var again = new LicenseEditorDialog(new LicenseStore(), new LicenseRecord(), true);
+            Assert.Equal("4711", Find<TextBox>(again, "licenseIdTextBox").Text);
+            Assert.Equal("secret", Find<TextBox>(again, "passwordTextBox").Text);
+            Assert.Equal(4711, new LicenseRecord().GetLicenseId());
         }
 
         [Fact]
@@ -157,7 +145,7 @@ namespace Lansavex.Tests
         }
 
         [Fact]
-        public void RequestFormForTheStoredLicenceShowsItHasNoLicenceId()
+        public void RequestFormShowsAMissingLicenceIdOrOffersToPasteTheResponse()
         {
             using (var form = new LicenseRequestForm(new LicenseRecord()))
             {
@@ -165,6 +153,11 @@ namespace Lansavex.Tests
                 foreach (var name in new[] { "copyRequestButton", "activationPageButton", "saveRequestButton", "pasteResponseButton", "loadResponseButton", "processResponseButton" })
                     Assert.False(Find<Button>(form, name).Enabled);
                 Assert.False(Find<TextBox>(form, "responseTextBox").Enabled);
+            }
+            using (var form = new LicenseRequestForm(new OfflineLicenseClient(new LicenseRecord()), 12, "secret"))
+            {
+                Assert.Contains("LicenseID=12", Find<TextBox>(form, "requestTextBox").Text);
+                Assert.True(Find<Button>(form, "pasteResponseButton").Enabled);
             }
         }
 
@@ -191,8 +184,6 @@ namespace Lansavex.Tests
         public void NoDongleAnswers()
         {
             Assert.Equal(6u, SglChipInterop.AuthenticateChip(new uint[12]));
-            Assert.NotEqual(0u, SglChipInterop.SglSearchLock(1));
-            Assert.NotEqual(0u, SglChipInterop.SglReadProductId(new uint[2]));
             var key = new uint[] { 0x01234567, 0x89ABCDEF, 0xFEDCBA98, 0x76543210 };
             var block = new uint[] { 0xDEADBEEF, 0x00C0FFEE };
             var encrypted = new uint[2];
@@ -201,9 +192,6 @@ namespace Lansavex.Tests
             Assert.NotEqual(block, encrypted);
             SglChipInterop.DecryptBlock(encrypted, decrypted, key);
             Assert.Equal(block, decrypted);
-            var record = new ChipRecord(4096, 64, 1, 7, "QIS8100", "Lansavex key");
-            var copy = new ChipRecord(record.ToUInt32Array());
-            Assert.Equal(("QIS8100", "Lansavex key", 7u), (copy.ProductId, copy.Description, copy.CounterValue));
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using App.Licensing;
 using Xunit;
 
@@ -27,30 +28,21 @@ namespace Lansavex.Tests
         }
 
         [Fact]
-        public void SdkStandInRefusesEveryLicenceRequestAndResponse()
+        public void GateRefusesAStoredLicenceThatDoesNotVerify()
         {
-            var record = new LicenseRecord();
-            Assert.False(record.IsStored());
-            Assert.False(record.Refresh());
-            Assert.Equal(9200, record.LastError.ErrorNumber);
-            Assert.Equal("Not licensed", record.GetStatusText(false));
-
-            Assert.False(record.SaveAndValidateLicense("LicenseID=7\nFeature.QIS8100="));
-            Assert.Equal(9201, record.LastError.ErrorNumber);
-            Assert.False(record.IsStored());
-
-            record.ResetSessionCode();
-            var request = record.GetActivationInstallationLicenseFileRequest(42, "secret");
-            Assert.Contains("LicenseID=42", request);
-            Assert.Contains("ComputerName=" + Environment.MachineName, request);
-            Assert.DoesNotContain("secret", request);
-            string licenseText = null;
-            Assert.False(record.ProcessActivateInstallationLicenseFileResponse(request, ref licenseText));
-            Assert.Equal(9204, record.LastError.ErrorNumber);
-
-            Assert.False(record.Update(new LicenseStore()));
-            Assert.Equal(9102, record.LastError.ErrorNumber);
-            Assert.Equal("The licence service cannot be reached.", com.garravan.Client.Licensing.LicenseError.GetWebServiceErrorMessage(record.LastError.ExtendedErrorNumber));
+            Directory.CreateDirectory(LicenseStore.Folder);
+            File.WriteAllText(LicenseStore.GetLicensePath("local"), "LicenseID=7\nCustomer=Somebody");
+            try
+            {
+                LansavexException refused = null;
+                var output = TestbusTests.Console(() => refused = Assert.Throws<LansavexException>(() => new Testbus(new[] { "U1:XC7A35T" }, new TestbusController())));
+                Assert.Equal("The licence signature does not verify.", refused.Message);
+                Assert.Contains("Local licence 7: Unknown licence type, issued to Somebody", output);
+            }
+            finally
+            {
+                File.Delete(LicenseStore.GetLicensePath("local"));
+            }
         }
     }
 }

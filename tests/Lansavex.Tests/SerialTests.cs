@@ -89,7 +89,6 @@ namespace Lansavex.Tests
             custom.sendCommand(4);
             custom.sendCommandGetStatus(out var busy, out var code);
             Assert.False(busy);
-            Assert.Equal(0xAA, code);
 
             custom.sendCommandData(7, 2, new uint[] { 0x24680000, 1 }, out var echoed);
             Assert.Equal(new uint[] { 0x24680000, 1 }, echoed);

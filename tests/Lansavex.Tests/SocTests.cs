@@ -68,8 +68,8 @@ namespace Lansavex.Tests
             Assert.False(flash.VerifyID(0x20, 0xBA19));
 
             var image = Image(folder, "image.bin", 100000, 7);
-            flash.Erase(0, 0x20000);
-            Assert.True(flash.BlankCheck(0, 0x20000));
+            flash.Erase(0, 0x60000);
+            Assert.True(flash.BlankCheck(0, 0x60000));
             Assert.True(flash.Unprotect(0, 0x20000));
             flash.Program(image, 0);
             Assert.False(flash.BlankCheck(0, 0x10000));
@@ -77,6 +77,11 @@ namespace Lansavex.Tests
             Assert.False(flash.Verify(Image(folder, "other.bin", 100000, 8)));
             flash.Readback(Path.Combine(folder, "readback.bin"), 0, 100000);
             Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(Path.Combine(folder, "readback.bin")));
+
+            flash.Program(image, 0x40000);
+            flash.Erase(0x10000, 0x40000);
+            Assert.True(flash.BlankCheck(0x10000, 0x30000));
+            Assert.True(flash.Verify(image, 0x40000));
         }
 
         [Fact]
@@ -86,7 +91,7 @@ namespace Lansavex.Tests
             var mmc = new SocMmcFlashProgrammer(Board.Open("U1:XCZU3EG"), "U1");
             mmc.Initialize();
             var image = Image(folder, "mmc.bin", 50000, 3);
-            mmc.Erase(0x10000, 50000);
+            mmc.Erase(0x10000, 0x10000 + 50000);
             mmc.Program(image, 0x10000);
             Assert.True(mmc.Verify(image, 0x10000));
             mmc.Readback(Path.Combine(folder, "mmc-back.bin"), 0x10000, 50000);
@@ -106,14 +111,15 @@ namespace Lansavex.Tests
             };
             flash.Initialize();
             var image = Image(folder, "net.bin", 90000, 5);
+            File.WriteAllBytes(Path.Combine(folder, "net-back.bin"), new byte[100]);
             flash.Erase(0, 0x20000);
             TestbusTests.Console(() =>
             {
-                flash.Program(image, 0);
-                Assert.True(flash.Verify(image));
-                flash.Readback(Path.Combine(folder, "net-back.bin"), 0, 90000);
+                flash.Program(image, 0, 88500, 1500);
+                Assert.True(flash.Verify(image, 0, 88500, 1500));
+                flash.Readback(Path.Combine(folder, "net-back.bin"), 0, 88500);
             });
-            Assert.Equal(File.ReadAllBytes(image), File.ReadAllBytes(Path.Combine(folder, "net-back.bin")));
+            Assert.Equal(File.ReadAllBytes(image).Skip(1500), File.ReadAllBytes(Path.Combine(folder, "net-back.bin")));
         }
     }
 }

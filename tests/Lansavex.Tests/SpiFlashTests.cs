@@ -108,6 +108,10 @@ namespace Lansavex.Tests
             Assert.True(winbond.ProgramAndVerify(Image(512, 9), 0x20000));
             winbond.ReadRegister(0x70, out var flags);
             Assert.Equal((byte)0x81, flags);
+
+            var mx25 = new StringReporter();
+            Programmer(new Machronix_MX25(), mx25).PrintModelParameters();
+            Assert.Contains("QUAD PAGE PROGRAM: 0x38", mx25.GetReport());
         }
 
         [Fact]

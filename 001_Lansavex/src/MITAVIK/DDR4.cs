@@ -98,7 +98,7 @@ namespace Lansavex
         {
             foreach (string i in inputs)
             {
-                if (!ValidateAssignment(i) | !ValidateInputs(i))
+                if (!ValidateAssignment(i) || !ValidateInputs(i))
                 {
                     throw new LansavexException("Invalid input assigment: " + i);
                 }
@@ -110,7 +110,7 @@ namespace Lansavex
         {
             foreach (string o in outputs)
             {
-                if (!ValidateAssignment(o) | !ValidateOutputs(o))
+                if (!ValidateAssignment(o) || !ValidateOutputs(o))
                 {
                     throw new LansavexException("Invalid output assigment: " + o);
                 }

@@ -115,6 +115,8 @@ namespace Lansavex
             if (result != 0) { throw new LansavexException("Failed TOS command: setting tftptimeout "); }
 
             TftpHelper.ServerDirectory = Path.GetDirectoryName(filepath);
+            TftpHelper.FileOffset = fileOffset;
+            TftpHelper.TransferSize = bytes;
             using (var server = TftpHelper.GetTftpServer(programmer.HostIp, 69))    //  Port 69 is TFTP default
             {
                 // Start transfer if needed

@@ -215,9 +215,10 @@ namespace Lansavex
             _provider.InvokeEmuInstrumentExecTOSCmd(host, enableDCacheCommand, out result, outputErrorStatus, outputSuccessStatus);
             if (result != 0) { throw new LansavexException("Failed TOS command: Enable DCACHE"); }
 
+            bufferSize = bufferSize / 2;
             while (bytesTransferred < byteCount)
             {
-                if ((byteCount - bytesTransferred) < (bufferSize/2)) { bufferSize = (byteCount - bytesTransferred); }
+                if ((byteCount - bytesTransferred) < bufferSize) { bufferSize = (byteCount - bytesTransferred); }
                 iResult = aFlash.BlankCheckFlash(startAddress + bytesTransferred, bufferSize, bufferAddress);
                 if (iResult == false) { break; }
                 bytesTransferred += bufferSize;
@@ -244,7 +245,7 @@ namespace Lansavex
         public void Erase(uint startAddress, uint endAddress)
         {
             ReportInfo("Erase \r\n    flash region: 0x" + startAddress.ToString("X") + " : 0x" + endAddress.ToString("X"));
-            aFlash.EraseFlash(startAddress, endAddress);
+            aFlash.EraseFlash(startAddress, endAddress - startAddress);
         }
     }
 }

@@ -2,6 +2,6 @@ namespace Lansavex.SpiFlashModels
 {
     public class Machronix_MX25: GenericSpiFlashModel
     {
-        public byte QuadPageProgramCmdCode => 0x38;
+        public override byte QuadPageProgramCmdCode => 0x38;
     }
 }

@@ -82,6 +82,7 @@ namespace App.Licensing
         }
         base.Text = (base.Text + StringTable.TextSlot55() + this.license.GetLicenseTypeName() + StringTable.TextSlot271());
         this.license.ResetSessionCode();
+        pasteResponseButton.Enabled = (true);
         if (license is OfflineLicenseClient && !this.license.IsActivated() || this.license.LicenseID != licenseId)
         {
             string text = this.license.GetActivationInstallationLicenseFileRequest(licenseId, password);

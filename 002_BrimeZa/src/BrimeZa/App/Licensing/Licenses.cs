@@ -23,7 +23,7 @@ namespace App.Licensing {
         /// <summary>Online licensing is available when a licence server is set in the store.</summary>
         public static bool IsAvailable(out bool preferred, out bool activationAllowed) {
             bool available = !string.IsNullOrEmpty(new LicenseStore().Server);
-            preferred = false;
+            preferred = available;
             activationAllowed = available;
             return available;
         }
