@@ -4,7 +4,8 @@
  *   BERT: 10 Gb/s lanes; each receiver lane is cabled to the transmitter lane of the same name
  *   (e.g. GTX:0 of U1 to GTX:0 of U2). Bits count for the time waited; a receiver whose lane
  *   transmits nothing, or checks another PATTERN than its transmitter sends, counts errors.
- *   The eye scan (32x32 points) is open: no errors in the middle, more towards the edges.
+ *   The eye scan (32x32 points) of a good link is open: no errors in the middle, more towards
+ *   the edges; checking another pattern narrows it, and with no transmitter it is nearly closed.
  *   Memory: 32-bit data bus, calibration passes, the interconnect test passes, the margin
  *   scan (64 phase points) passes in a window around the middle of each bit.
  */
@@ -162,16 +163,20 @@ int BertEyeInfo(Host *host, int *width, int *height, int32_t *isBertEye)
 int BertEyeStart(Host *host, const char *rxId) { return lane(host, rxId, 0) ? 0 : -1; }
 int BertEyeWait(Host *host, const char *rxId, int timeout) { (void)timeout; return lane(host, rxId, 0) ? 0 : -1; }
 
-/* points[x * EYE + y]: errors grow with the distance from the eye's centre, past a diamond. */
+/* points[x * EYE + y]: errors grow with the distance from the eye's centre, past a diamond
+   whose size follows the link as BertGetResult counts it. */
 int BertEyeFetch(Host *host, const char *rxId, uint32_t *maxPointValue, uint32_t *points)
 {
-    if (lane(host, rxId, 0) == NULL)
+    Lane *rx = lane(host, rxId, 0);
+    if (rx == NULL)
         return -1;
+    Lane *tx = transmitter(host, rxId);
+    double open = tx == NULL ? 0.05 : strcmp(tx->txPattern, rx->rxPattern) ? 0.2 : 0.6;
     *maxPointValue = EYE_MAX;
     for (int x = 0; x < EYE; x++) {
         for (int y = 0; y < EYE; y++) {
             double d = abs(2 * x - (EYE - 1)) / (double)(EYE - 1) + abs(2 * y - (EYE - 1)) / (double)(EYE - 1);
-            double e = (d - 0.6) / 0.6 * EYE_MAX;
+            double e = (d - open) / open * EYE_MAX;
             points[x * EYE + y] = e <= 0 ? 0 : e >= EYE_MAX ? EYE_MAX : (uint32_t)e;
         }
     }

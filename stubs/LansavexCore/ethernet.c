@@ -230,9 +230,8 @@ int EthernetVerifyReceivedPacket(Host *host, const char *name, int type, const c
 {
     char text[TEXT];
     Phy *phy = find_phy(host, name, 0);
-    (void)mask;
     packet_text(text, type, macDest, macSource, ipDest, ipSource, extra);
-    return phy != NULL && strcmp(phy->received, text) == 0 ? 0 : -1;
+    return phy != NULL ? compare_masked(phy->received, text, mask, strlen(text) - strlen(extra ? extra : "")) : -1;
 }
 
 int EthernetWriteRegister(Host *host, const char *name, int address, int value, int mask)

@@ -30,16 +30,13 @@ static FlashCore *flash_core(Host *host)
     return core;
 }
 
-/* The CRC the programmer compares: reflected CRC-32 from all ones, bytes swapped, inverted. */
-static uint32_t programmer_crc(const uint8_t *data, uint32_t length)
+/* The CRC the programmer compares: reflected CRC-32 from all ones over every byte read, bytes swapped, inverted. */
+static uint32_t crc_update(uint32_t crc, uint8_t value)
 {
-    uint32_t crc = 0xFFFFFFFFu;
-    for (uint32_t i = 0; i < length; i++) {
-        crc ^= data[i];
-        for (int bit = 0; bit < 8; bit++)
-            crc = (crc & 1) ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
-    }
-    return ~__builtin_bswap32(crc);
+    crc ^= value;
+    for (int bit = 0; bit < 8; bit++)
+        crc = (crc & 1) ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
+    return crc;
 }
 
 static uint8_t buffer_byte(FlashCore *core, int buffer, uint32_t index)
@@ -76,8 +73,13 @@ static uint8_t read_register(FlashCore *core, uint8_t op, uint32_t index)
     return core->registers[op];
 }
 
-static void erase(FlashCore *core, uint32_t address, uint32_t size)
+/* An erase takes its address from its data bytes (3 or 4, most significant first) when it carries some. */
+static void erase(FlashCore *core, uint32_t address, uint32_t size, uint32_t count, int buffer, uint32_t offset)
 {
+    if (count >= 3)
+        address = 0;
+    for (uint32_t i = 0; count >= 3 && i < count && i < 4; i++)
+        address = address << 8 | buffer_byte(core, buffer, offset + i);
     address &= ~(size - 1) & (FLASH_SIZE - 1);
     memset(core->array + address, 0xFF, size);
 }
@@ -87,8 +89,11 @@ static void flash_instruction(FlashCore *core, uint8_t op, int isRead, uint32_t 
 {
     int enabled = core->writeEnabled;
     if (isRead) {
-        for (uint32_t i = 0; i < count; i++)
-            set_buffer_byte(core, offset + i, is_read_opcode(op) ? core->array[(address + i) % FLASH_SIZE] : read_register(core, op, i));
+        for (uint32_t i = 0; i < count; i++) {
+            uint8_t value = is_read_opcode(op) ? core->array[(address + i) % FLASH_SIZE] : read_register(core, op, i);
+            set_buffer_byte(core, offset + i, value);
+            core->crc = crc_update(core->crc, value);
+        }
         return;
     }
     core->writeEnabled = 0;
@@ -97,8 +102,8 @@ static void flash_instruction(FlashCore *core, uint8_t op, int isRead, uint32_t 
     case 0x04: case 0x98: break;
     case 0xB7: core->fourByte = 1; break;
     case 0xE9: core->fourByte = 0; break;
-    case 0xD8: case 0xDC: if (enabled) erase(core, address, 0x10000); break;
-    case 0x20: case 0x21: if (enabled) erase(core, address, 0x1000); break;
+    case 0xD8: case 0xDC: if (enabled) erase(core, address, 0x10000, count, buffer, offset); break;
+    case 0x20: case 0x21: if (enabled) erase(core, address, 0x1000, count, buffer, offset); break;
     case 0xC7: case 0x60: if (enabled) memset(core->array, 0xFF, FLASH_SIZE); break;
     default:
         if (is_program_opcode(op) && enabled) {
@@ -131,6 +136,8 @@ static void flash_command(FlashCore *core, const uint32_t *cmd)
     int isRead = (cmd[1] >> 8) & 1;
     int wren = (cmd[1] >> 27) & 1;
     uint32_t address = cmd[2], count = cmd[3], repeat = cmd[5] ? cmd[5] : 1, increment = cmd[6];
+    if (isRead)
+        core->crc = 0xFFFFFFFFu;
     for (uint32_t r = 0; r < repeat; r++) {
         if (wren)
             flash_instruction(core, 0x06, 0, 0, 0, 0, 0);
@@ -138,12 +145,8 @@ static void flash_command(FlashCore *core, const uint32_t *cmd)
     }
     core->byteCount = count * repeat;
     if (isRead) {
-        uint8_t *data = malloc(core->byteCount ? core->byteCount : 1);
-        for (uint32_t i = 0; i < core->byteCount; i++)
-            data[i] = buffer_byte(core, 0, i);
-        core->crc = programmer_crc(data, core->byteCount);
+        core->crc = ~__builtin_bswap32(core->crc);
         core->crcMatched = core->crc == cmd[7];
-        free(data);
     }
 }
 

@@ -100,6 +100,7 @@ int driver_is_open(const Driver *driver);
 /* testbus.c */
 const DeviceDef *library_find(const char *name);
 Driver *driver_of(JtagManager *manager, int tap, int *driverTap);
+void board_taps(TapChain *taps);
 
 /* board.c */
 int board_cell_count(const ChainDevice *device);

@@ -3,7 +3,9 @@
  * This part: a small device library, scan chains as a Testbus describes them, the JTAG
  * manager, the chain check and the autodetection. Each TAP of the board answers with the
  * chain last described on it (one XC7A35T until then); the check fails once the driver
- * behind the TAP is closed.
+ * behind the TAP is closed. The setting LANSAVEX_BOARD names the devices on each TAP
+ * instead (chains separated by ';', devices by ','): the TAPs then hold that board, a
+ * description does not replace it, and the check compares the described chain with it.
  */
 #include <ctype.h>
 #include <stdio.h>
@@ -85,6 +87,34 @@ int DeviceLibraryFindSimilarDevices(const char *name, char *buffer, int size)
         }
     }
     return copy_out(found ? text : ". No similar devices in the library", buffer, size);
+}
+
+static void tap_add(TapChain *chain, const DeviceDef *def)
+{
+    if (def != NULL && chain->count < MAX_CHAIN) {
+        chain->devices[chain->count] = def;
+        chain->irLengths[chain->count++] = def->irLength;
+    }
+}
+
+/* The TAPs hold the board that LANSAVEX_BOARD names, when it is set; an FPGA-SoC brings its TAPs. */
+void board_taps(TapChain *taps)
+{
+    const char *board = getenv("LANSAVEX_BOARD");
+    char text[1024], *rest = text, *chain;
+    if (board == NULL)
+        return;
+    snprintf(text, sizeof text, "%s", board);
+    memset(taps, 0, MAX_TAPS * sizeof *taps);
+    for (int t = 0; t < MAX_TAPS && (chain = strsep(&rest, ";")) != NULL; t++) {
+        for (char *name; (name = strsep(&chain, ",")) != NULL;) {
+            const DeviceDef *def = library_find(name);
+            for (int i = 0; def != NULL && i < 3 && def->socTaps[i] != NULL; i++)
+                tap_add(&taps[t], library_find(def->socTaps[i]));
+            if (def != NULL && def->socTaps[0] == NULL)
+                tap_add(&taps[t], def);
+        }
+    }
 }
 
 Scanchain *CreateScanchain(void)
@@ -229,7 +259,7 @@ Checker *CreateTestbusChecker(Scanchain *scanchain, JtagManager *manager, int ta
     checker->tapIndex = tapIndex;
     int driverTap;
     Driver *driver = driver_of(manager, tapIndex, &driverTap);
-    if (driver != NULL && scanchain->count > 0) {
+    if (driver != NULL && scanchain->count > 0 && getenv("LANSAVEX_BOARD") == NULL) {
         TapChain *chain = &driver->taps[driverTap];
         chain->count = scanchain->count;
         for (int i = 0; i < scanchain->count; i++) {
@@ -257,12 +287,30 @@ static Driver *open_driver(Checker *checker, int *driverTap)
     return driver;
 }
 
+/* The described chain against the board's: device count, IR lengths, IDCODEs (version bits left out). */
 int TestbusCheck(Checker *checker, int tckFrequency)
 {
     int driverTap;
     (void)tckFrequency;
     checker->failure[0] = '\0';
-    return open_driver(checker, &driverTap) != NULL;
+    Driver *driver = open_driver(checker, &driverTap);
+    if (driver == NULL || getenv("LANSAVEX_BOARD") == NULL)
+        return driver != NULL;
+    const TapChain *board = &driver->taps[driverTap];
+    const Scanchain *described = checker->scanchain;
+    if (described->count != board->count)
+        snprintf(checker->failure, sizeof checker->failure, "TAP %d: %d devices described, %d found",
+                 checker->tapIndex, described->count, board->count);
+    for (int i = 0; !checker->failure[0] && i < described->count; i++) {
+        const ChainDevice *device = &described->devices[i];
+        if (device->irLength != board->irLengths[i])
+            snprintf(checker->failure, sizeof checker->failure, "TAP %d: device %d (%s): IR length %d described, %d found",
+                     checker->tapIndex, i, device->name, device->irLength, board->irLengths[i]);
+        else if (device->def != NULL && ((device->def->idcode ^ board->devices[i]->idcode) & 0x0FFFFFFF) != 0)
+            snprintf(checker->failure, sizeof checker->failure, "TAP %d: device %d (%s): IDCODE 0x%08X described, 0x%08X (%s) found",
+                     checker->tapIndex, i, device->name, device->def->idcode, board->devices[i]->idcode, board->devices[i]->name);
+    }
+    return !checker->failure[0];
 }
 
 int TestbusGetFailureInfoText(Checker *checker, char *buffer, int size)

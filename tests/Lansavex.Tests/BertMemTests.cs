@@ -51,6 +51,8 @@ namespace Lansavex.Tests
             Assert.Equal(100u, maxErrors);
             Assert.Equal(0u, points[16, 16]);
             Assert.Equal(100u, points[0, 0]);
+            bert.EyeMask("U1.GTX:2->U2.GTX:3", new string[0], out var uncabled, out _, out _);
+            Assert.True(uncabled > 0);
             bert.EyeMaskMultiple(new[] { "U1.GTX:0->U2.GTX:0", "U2.GTX:1->U1.GTX:1" }, new string[0], out var total, out _, out var all, 1, 1);
             Assert.True(total > 0);
             Assert.Equal(2, all.Length);

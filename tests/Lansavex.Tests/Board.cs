@@ -3,7 +3,7 @@ namespace Lansavex.Tests
     /// <summary>A testbus on the null controller; its reports go to the string reporter.</summary>
     internal static class Board
     {
-        /// <summary>The whole test run keeps the licence store in a temporary folder: under Mono the application data folder follows XDG_CONFIG_HOME.</summary>
+        /// <summary>The licence store of the test run: a temporary folder (Mono's application data follows XDG_CONFIG_HOME).</summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void KeepTheLicenceStoreInATemporaryFolder()
         {
@@ -28,7 +28,7 @@ namespace Lansavex.Tests
 
 namespace System.Runtime.CompilerServices
 {
-    /// <summary>net48 lacks the attribute that marks a module initializer; the compiler takes it by name.</summary>
+    /// <summary>Not in net48; the compiler takes it by name.</summary>
     internal sealed class ModuleInitializerAttribute : Attribute
     {
     }

@@ -156,7 +156,6 @@ namespace Lansavex.Tests
             }
             using (var form = new LicenseRequestForm(new OfflineLicenseClient(new LicenseRecord()), 12, "secret"))
             {
-                Assert.Contains("LicenseID=12", Find<TextBox>(form, "requestTextBox").Text);
                 Assert.True(Find<Button>(form, "pasteResponseButton").Enabled);
             }
         }

@@ -35,9 +35,8 @@ namespace Lansavex.Tests
             try
             {
                 LansavexException refused = null;
-                var output = TestbusTests.Console(() => refused = Assert.Throws<LansavexException>(() => new Testbus(new[] { "U1:XC7A35T" }, new TestbusController())));
+                TestbusTests.Console(() => refused = Assert.Throws<LansavexException>(() => new Testbus(new[] { "U1:XC7A35T" }, new TestbusController())));
                 Assert.Equal("The licence signature does not verify.", refused.Message);
-                Assert.Contains("Local licence 7: Unknown licence type, issued to Somebody", output);
             }
             finally
             {

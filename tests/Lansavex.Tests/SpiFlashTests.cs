@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Lansavex.SpiFlashModels;
 using Xunit;
 
@@ -18,7 +17,9 @@ namespace Lansavex.Tests
         static string Image(int length, int seed)
         {
             var path = Path.GetTempFileName();
-            File.WriteAllBytes(path, Enumerable.Range(0, length).Select(i => (byte)(i * 7 + seed)).ToArray());
+            var data = new byte[length];
+            new Random(seed).NextBytes(data);
+            File.WriteAllBytes(path, data);
             return path;
         }
 
@@ -41,10 +42,12 @@ namespace Lansavex.Tests
         public void ErasesAndChecksBlank()
         {
             var flash = Programmer(new GenericSpiFlashModel());
+            flash.Program(Image(300, 1), 0);
             flash.Program(Image(300, 1), 0x10000);
-            Assert.False(flash.BlankCheck(0x10000, 300));
+            Assert.False(flash.BlankCheck(0x10000, 0x10000));
             flash.Erase(0x10000, 0x20000);
             Assert.True(flash.BlankCheck(0x10000, 0x10000));
+            Assert.False(flash.BlankCheck(0, 300));
             flash.Program(Image(300, 1), 0x30000);
             flash.ChipErase();
             Assert.True(flash.BlankCheck(0x30000, 300));
@@ -58,11 +61,11 @@ namespace Lansavex.Tests
             flash.Program(image, 0x1000, 1000, 100);
             Assert.True(flash.Verify(image, 0x1000, 1000, 100));
             Assert.False(flash.Verify(image, 0x1000, 1000, 101));
+            Assert.True(flash.ProgramAndVerify(image, 0x100000));
             flash.VerificationMethod = SpiFlashProgrammer.VerificationStyle.FULL;
             Assert.True(flash.Verify(image, 0x1000, 1000, 100));
             Assert.False(flash.Verify(image, 0x1000, 1000, 0));
 
-            Assert.True(flash.ProgramAndVerify(image, 0x100000));
             Assert.Throws<LansavexException>(() => flash.Program(image, 0, 70000, 1));
         }
 

@@ -67,6 +67,23 @@ namespace Lansavex.Tests
         }
 
         [Fact]
+        public void ChecksTheDescriptionAgainstTheBoardThatIsSet()
+        {
+            Environment.SetEnvironmentVariable("LANSAVEX_BOARD", "XC7A35T,EP4CE22");
+            try
+            {
+                Assert.True(Board.Open("U1:XC7A35T", "U2:EP4CE22").Check(out _));
+                Assert.False(Board.Open("U1:XC7A35T", "U2:LCMXO2_1200HC").Check(out var failure));
+                Assert.Equal("TAP 0: device 1 (LCMXO2_1200HC): IR length 8 described, 10 found", failure);
+                Assert.Equal(new uint[] { 0x0362D093, 0x020F30DD }, new TestbusDetector(new TestbusController()).DetectIdcodes());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("LANSAVEX_BOARD", null);
+            }
+        }
+
+        [Fact]
         public void FindsSimilarDevices()
         {
             Testbus.FindSimilarDevices("xczu", out var similar);
