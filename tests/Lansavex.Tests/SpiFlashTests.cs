@@ -112,9 +112,8 @@ namespace Lansavex.Tests
             winbond.ReadRegister(0x70, out var flags);
             Assert.Equal((byte)0x81, flags);
 
-            var mx25 = new StringReporter();
-            Programmer(new Machronix_MX25(), mx25).PrintModelParameters();
-            Assert.Contains("QUAD PAGE PROGRAM: 0x38", mx25.GetReport());
+            Programmer(new Machronix_MX25(), reporter).PrintModelParameters();
+            Assert.Contains("QUAD PAGE PROGRAM: 0x38", reporter.GetReport());
         }
 
         [Fact]
