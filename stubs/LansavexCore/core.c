@@ -91,7 +91,7 @@ static Driver *new_driver(int tapCount)
         driver->taps[i].devices[0] = library_find("XC7A35T");
         driver->taps[i].irLengths[0] = driver->taps[i].devices[0]->irLength;
     }
-    board_taps(driver->taps);
+    board_taps(driver);
     return driver;
 }
 

@@ -76,10 +76,11 @@ static uint8_t read_register(FlashCore *core, uint8_t op, uint32_t index)
 /* An erase takes its address from its data bytes (3 or 4, most significant first) when it carries some. */
 static void erase(FlashCore *core, uint32_t address, uint32_t size, uint32_t count, int buffer, uint32_t offset)
 {
-    if (count >= 3)
+    if (count >= 3) {
         address = 0;
-    for (uint32_t i = 0; count >= 3 && i < count && i < 4; i++)
-        address = address << 8 | buffer_byte(core, buffer, offset + i);
+        for (uint32_t i = 0; i < count && i < 4; i++)
+            address = address << 8 | buffer_byte(core, buffer, offset + i);
+    }
     address &= ~(size - 1) & (FLASH_SIZE - 1);
     memset(core->array + address, 0xFF, size);
 }

@@ -37,6 +37,7 @@ typedef struct Driver {
     int subCount;
     struct Driver **subs;
     TapChain taps[MAX_TAPS];
+    int fixedBoard;         /* the TAPs hold the board LANSAVEX_BOARD names */
 } Driver;
 
 typedef struct ChainDevice {
@@ -100,7 +101,7 @@ int driver_is_open(const Driver *driver);
 /* testbus.c */
 const DeviceDef *library_find(const char *name);
 Driver *driver_of(JtagManager *manager, int tap, int *driverTap);
-void board_taps(TapChain *taps);
+void board_taps(Driver *driver);
 
 /* board.c */
 int board_cell_count(const ChainDevice *device);

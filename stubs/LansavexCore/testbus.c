@@ -98,12 +98,14 @@ static void tap_add(TapChain *chain, const DeviceDef *def)
 }
 
 /* The TAPs hold the board that LANSAVEX_BOARD names, when it is set; an FPGA-SoC brings its TAPs. */
-void board_taps(TapChain *taps)
+void board_taps(Driver *driver)
 {
     const char *board = getenv("LANSAVEX_BOARD");
     char text[1024], *rest = text, *chain;
+    TapChain *taps = driver->taps;
     if (board == NULL)
         return;
+    driver->fixedBoard = 1;
     snprintf(text, sizeof text, "%s", board);
     memset(taps, 0, MAX_TAPS * sizeof *taps);
     for (int t = 0; t < MAX_TAPS && (chain = strsep(&rest, ";")) != NULL; t++) {
@@ -259,7 +261,7 @@ Checker *CreateTestbusChecker(Scanchain *scanchain, JtagManager *manager, int ta
     checker->tapIndex = tapIndex;
     int driverTap;
     Driver *driver = driver_of(manager, tapIndex, &driverTap);
-    if (driver != NULL && scanchain->count > 0 && getenv("LANSAVEX_BOARD") == NULL) {
+    if (driver != NULL && scanchain->count > 0 && !driver->fixedBoard) {
         TapChain *chain = &driver->taps[driverTap];
         chain->count = scanchain->count;
         for (int i = 0; i < scanchain->count; i++) {
@@ -294,7 +296,7 @@ int TestbusCheck(Checker *checker, int tckFrequency)
     (void)tckFrequency;
     checker->failure[0] = '\0';
     Driver *driver = open_driver(checker, &driverTap);
-    if (driver == NULL || getenv("LANSAVEX_BOARD") == NULL)
+    if (driver == NULL || !driver->fixedBoard)
         return driver != NULL;
     const TapChain *board = &driver->taps[driverTap];
     const Scanchain *described = checker->scanchain;
