@@ -95,7 +95,7 @@ static ChainDevice *device_at(Scanchain *scanchain, int index)
 }
 
 static void cell_info(Scanchain *scanchain, int deviceIdx, const char *name, int byPort,
-                      int *inputCell, int *outputCell, int *controlCell, int32_t *disableValue)
+                      int *inputCell, int *outputCell, int *controlCell, uint8_t *disableValue)
 {
     ChainDevice *device = device_at(scanchain, deviceIdx);
     int pin = device != NULL && board_cell_count(device) ? board_pin_index(name, byPort) : -1;
@@ -107,12 +107,12 @@ static void cell_info(Scanchain *scanchain, int deviceIdx, const char *name, int
         core_error("Scanchain", "Unknown %s '%s'", byPort ? "port" : "pin", name);
 }
 
-void ScanchainDeviceGetCellInfoByPin(Scanchain *scanchain, int deviceIdx, const char *pin, int *in, int *out, int *ctrl, int32_t *disable)
+void ScanchainDeviceGetCellInfoByPin(Scanchain *scanchain, int deviceIdx, const char *pin, int *in, int *out, int *ctrl, uint8_t *disable)
 {
     cell_info(scanchain, deviceIdx, pin, 0, in, out, ctrl, disable);
 }
 
-void ScanchainDeviceGetCellInfoByPort(Scanchain *scanchain, int deviceIdx, const char *port, int *in, int *out, int *ctrl, int32_t *disable)
+void ScanchainDeviceGetCellInfoByPort(Scanchain *scanchain, int deviceIdx, const char *port, int *in, int *out, int *ctrl, uint8_t *disable)
 {
     cell_info(scanchain, deviceIdx, port, 1, in, out, ctrl, disable);
 }

@@ -197,7 +197,7 @@ int ScanchainDeviceGetName(Scanchain *scanchain, int deviceIdx, char *buffer, in
     return device ? copy_out(device->name, buffer, size) : -1;
 }
 
-int ScanchainDeviceIsInstrumentCapable(Scanchain *scanchain, int deviceIdx)
+uint8_t ScanchainDeviceIsInstrumentCapable(Scanchain *scanchain, int deviceIdx)
 {
     ChainDevice *device = chain_device(scanchain, deviceIdx);
     return device != NULL && device->def != NULL && device->def->hasPins;
@@ -290,7 +290,7 @@ static Driver *open_driver(Checker *checker, int *driverTap)
 }
 
 /* The described chain against the board's: device count, IR lengths, IDCODEs (version bits left out). */
-int TestbusCheck(Checker *checker, int tckFrequency)
+uint8_t TestbusCheck(Checker *checker, int tckFrequency)
 {
     int driverTap;
     (void)tckFrequency;

@@ -58,6 +58,8 @@ namespace Lansavex.Tests
             pins.Stop();
             pins.Read("U1.LOOP_B", out var released);
             Assert.True(released);
+            pins.Dispose();
+            pins.Dispose();
         }
 
         [Fact]
@@ -88,6 +90,7 @@ namespace Lansavex.Tests
             var testbus = Board.Open("U1:XC7A35T");
             var i2c = new I2C(testbus, "U1.I2C_SCL", "U1.I2C_SDA", 0x50);
             Assert.Equal(1, i2c.Scan());
+            Assert.Equal(1, new I2C(testbus, "U1.I2C_SCL", "U1.I2C_SDA", 0x50) { AddressRegSize = 16 }.Scan());
             Assert.True(i2c.WriteByte(0x10, 0xA5));
             Assert.True(i2c.ReadByte(0x10, out var value));
             Assert.Equal(0xA5, value);
@@ -137,6 +140,12 @@ namespace Lansavex.Tests
             var printed = TestbusTests.Console(() => Assert.False(ddr.TestConnectivity()));
             Assert.Contains("U1.IO_40\t\t11111111 ", printed);
             Assert.Contains("SAF1@ DQ8(U1.IO_40)", printed);
+
+            var x8 = new DDR4(testbus, DDR4.MemoryType.X8, "U1.IO_29", "U1.IO_31", "U1");
+            x8.MapMemoryInputs(inputs.Where(name => name != "DBIU_n").Select(name => name + "=U1.IO_" + Array.IndexOf(inputs, name)).ToArray());
+            x8.MapMemoryOutputs(outputs.Take(4).Select((name, i) => name + "=U1.IO_" + (52 + i)).ToArray());
+            printed = TestbusTests.Console(() => x8.TestConnectivity());
+            Assert.Contains("U1.IO_52\t\t11111111 ", printed);
         }
 
         [Fact]

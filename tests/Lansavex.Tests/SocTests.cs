@@ -82,6 +82,12 @@ namespace Lansavex.Tests
             flash.Erase(0x10000, 0x40000);
             Assert.True(flash.BlankCheck(0x10000, 0x30000));
             Assert.True(flash.Verify(image, 0x40000));
+
+            var large = Image(folder, "large.bin", 300000, 9);
+            flash.Program(large, 0x100000, 0, 1000);
+            Assert.True(flash.Verify(large, 0x100000, 0, 1000));
+            flash.Readback(Path.Combine(folder, "large-back.bin"), 0x100000, 299000);
+            Assert.Equal(File.ReadAllBytes(large).Skip(1000), File.ReadAllBytes(Path.Combine(folder, "large-back.bin")));
         }
 
         [Fact]

@@ -67,6 +67,12 @@ namespace Lansavex.Tests
             Assert.False(flash.Verify(image, 0x1000, 1000, 0));
 
             Assert.Throws<LansavexException>(() => flash.Program(image, 0, 70000, 1));
+            Assert.True(Programmer(new SmallPages()).ProgramAndVerify(image, 0x200000, 1000));
+        }
+
+        class SmallPages : GenericSpiFlashModel
+        {
+            public override uint PageSize => 128;
         }
 
         [Fact]

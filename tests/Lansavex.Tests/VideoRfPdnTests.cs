@@ -39,7 +39,7 @@ namespace Lansavex.Tests
             Assert.Throws<LansavexException>(() => Loop(video, new StructuralVideoPatterns(), Video.VideoFormat.RGB888));
             Assert.Throws<LansavexException>(() => Loop(video, new SimpleVideoPatterns { FrameOffset = 1, LoopCount = 3 }));
 
-            video.TestPatterns = new SimpleVideoPatterns();
+            video.TestPatterns = new SimpleVideoPatterns { LoopOffset = 5 };
             video.Format = Video.VideoFormat.YUV422;
             video.GenerateVideoOutput();
             Assert.Throws<LansavexException>(() => video.CaptureVideoInputRaw(out uint[] _));
@@ -47,6 +47,14 @@ namespace Lansavex.Tests
             video.CaptureVideoInputRaw(out uint[] raw);
             Assert.Equal(256, raw.Length);
             Assert.Equal((77u << 8) | 92, raw[10]); // pixel 10 is red 0xF00000: Y 77, U 92
+            video.TestPatterns = new SimpleVideoPatterns { StartColor = 0, EndColor = 0xFFFFFF };
+            video.GenerateVideoOutput();
+            video.CaptureVideoInputRaw(out uint[] gradient);
+            Assert.Equal(0x555555u, gradient[64 + 63]);
+
+            var shifted = new SimpleVideoPatterns { FrameOffset = 10, FrameOffsetUnits = VideoTestPatterns.Unit.Percent };
+            shifted.BuildPatterns(64, 32, 24);
+            Assert.True(new Video.TestResult(shifted, new[] { shifted.GetPattern(0, 6), shifted.GetPattern(3, 6), shifted.GetPattern(0, 6), shifted.GetPattern(0, 0) }).IsPass());
 
             video.GenerateVideoOutput();
             video.TestPatterns = new SimpleVideoPatterns { StartColor = 0x102030 };
@@ -91,6 +99,8 @@ namespace Lansavex.Tests
             Assert.All(snrs, value => Assert.True(value > 40));
             Assert.True(File.Exists(Path.Combine(folder, "U1.#DAC1__U1.#ADC1.png")));
             Assert.False(rf.TestSnr("U1.#DAC0", "U1.#ADC0", 100000000, 200, out _, null));
+            Assert.True(rf.TestSnr("U1.#DAC0", "U1.#ADC0", 1000000, 40, out _, null));
+            Assert.True(rf.TestSnr("U1.#DAC0", "U1.#ADC0", 1023500000, 40, out _, null));
             Assert.Throws<LansavexException>(() => rf.TestSnrMultiple(new[] { "U1.#DAC0", "U1.#DAC0" }, new[] { "U1.#ADC0", "U1.#ADC1" }, 1, 1, out _, null));
             Assert.Throws<LansavexException>(() => rf.GenerateSignal("U1.#DAC0", new int[8193]));
             Assert.Throws<LansavexException>(() => rf.GenerateSignal("U1.DAC0", new int[8]));

@@ -160,10 +160,12 @@ namespace Lansavex
             if (dummyScanchain != IntPtr.Zero)
             {
                 provider.InvokeDisposeScanchain(dummyScanchain);
+                dummyScanchain = IntPtr.Zero;
             }
             if (jtagManager != IntPtr.Zero)
             {
                 provider.InvokeDisposeJtagManager(jtagManager);
+                jtagManager = IntPtr.Zero;
             }
             if (disposing)
             {
@@ -188,8 +190,8 @@ namespace Lansavex
             }
         }
 
-        private readonly System.IntPtr jtagManager;
-        private readonly System.IntPtr dummyScanchain;
+        private System.IntPtr jtagManager;
+        private System.IntPtr dummyScanchain;
         private readonly System.IntPtr[] tbCheckers;
         private readonly ITestbusProvider provider;
     }

@@ -562,6 +562,7 @@ namespace Lansavex
         private static extern void DisposeTestbusChecker(IntPtr pTestbusChecker);
 
         [DllImport("LansavexCore.dll", CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool TestbusCheck(IntPtr pTestbusChecker, int tckFrequency);
 
         [DllImport("LansavexCore.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -583,10 +584,10 @@ namespace Lansavex
         private static extern int ScanchainDeviceGetName(IntPtr scanchain, int deviceIdx, StringBuilder name, int bufferSize);
 
         [DllImport("LansavexCore.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void ScanchainDeviceGetCellInfoByPin(IntPtr scanchain, int deviceIdx, string pinName, out int inputCellIdx, out int outputCellIdx, out int controlCellIdx, out bool disableValue);
+        private static extern void ScanchainDeviceGetCellInfoByPin(IntPtr scanchain, int deviceIdx, string pinName, out int inputCellIdx, out int outputCellIdx, out int controlCellIdx, [MarshalAs(UnmanagedType.I1)] out bool disableValue);
 
         [DllImport("LansavexCore.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void ScanchainDeviceGetCellInfoByPort(IntPtr scanchain, int deviceIdx, string pinName, out int inputCellIdx, out int outputCellIdx, out int controlCellIdx, out bool disableValue);
+        private static extern void ScanchainDeviceGetCellInfoByPort(IntPtr scanchain, int deviceIdx, string pinName, out int inputCellIdx, out int outputCellIdx, out int controlCellIdx, [MarshalAs(UnmanagedType.I1)] out bool disableValue);
 
         [DllImport("LansavexCore.dll", CallingConvention = CallingConvention.Cdecl)]
         private static extern int ScanchainDeviceGetPinNameByCell(IntPtr scanchain, int deviceIdx, int cell, StringBuilder pinName, uint bufferSize);
@@ -604,6 +605,7 @@ namespace Lansavex
         private static extern void ScanchainDeviceSetStaticValue(IntPtr scanchain, int deviceIndex, int cellIndex, bool value);
 
         [DllImport("LansavexCore.dll", CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool ScanchainDeviceIsInstrumentCapable(IntPtr scanchain, int deviceIndex);
 
         [DllImport("LansavexCore.dll", CallingConvention = CallingConvention.Cdecl)]

@@ -43,11 +43,11 @@ namespace Lansavex
 	internal static class Rules
 	{
 		public static string FullLocation { get { return @"^(([\w\d]+|\d*@\d+)\.(#[\w\d_]+|[A-Z0-9_]+|@[\d]+))|(^[A-Z0-9_]+$|\d*@\d+)$"; } }
-		public static string DeviceLocation { get { return @"^[A-Z]+\d+|\d*@\d+$"; } }
+		public static string DeviceLocation { get { return @"^([A-Z]+\d+|\d*@\d+)$"; } }
 		public static string CellLocation { get { return @"([\w\d@#_]+)|([A-Z0-9_]+)"; } }
-		public static string AliasName { get { return @"(^[A-Z0-9_]+^"; } }
+		public static string AliasName { get { return @"(^[A-Z0-9_]+$)"; } }
 		public static string Connection { get { return @"^([A-Z0-9_:#@\.]+)(<-|->)([A-Z0-9_:#@\.]+)$"; } }
-		public static string Ddr4Ctm { get { return @"^([A-z0-9_]+)=([A-z0-9_\.@#]+)$"; } }
+		public static string Ddr4Ctm { get { return @"^([A-Za-z0-9_]+)=([A-Za-z0-9_\.@#]+)$"; } }
 	}
 
 	internal static class Splitters

@@ -34,9 +34,12 @@ namespace Lansavex
 		/// <param name="pScanchainHandler"></param>
 		internal void UnregisterHost(IntPtr pScanchainHandler)
 		{
-			foreach (var callback in callbacks.Keys)
+			foreach (var callback in new List<ReporterCallback>(callbacks.Keys))
 				if (pScanchainHandler == callback.ReporterHost)
+				{
 					callback.UnregisterCallback();
+					callbacks.Remove(callback);
+				}
 		}
 
 		/// <summary>

@@ -214,7 +214,7 @@ namespace Lansavex
 
             Environment.SetEnvironmentVariable(Names.LansavexDir, currentdir);
 
-            if (!path.Contains(currentdir))
+            if (!path.Split(Names.PathSplitter.ToCharArray()).Contains(currentdir))
             {
                 Environment.SetEnvironmentVariable(Names.Path,
                     currentdir

@@ -87,7 +87,7 @@ namespace Lansavex
 
         PinTouch pMaster;
         private readonly string[] InputKeywords = { "BA0", "BA1", "BG0", "BG1", "A0", "A1", "A2", "A3", "A4", "A5", "A6", "A7", "A8", "A9", "A10", "AP", "A11", "A12", "BC_n", "A13", "WE_n", "A14", "CAS_n", "A15", "RAS_n", "A16", "RESET_n", "CKE", "ACT_n", "ODT", "CLK_t", "CLK_c", "DML_n", "DBIL_n", "DMU_n", "DBIU_n", "Parity", "Alert_n", "TEN", "CS_n" };
-        private readonly string[] OutputKeywords = { "DQ0", "DQ1", "DQ2", "DQ3", "DQ4", "DQ5", "DQ6", "DQ7", "DQ8", "DQ9", "DQ10", "DQ11", "DQ12", "DQ13", "DQ14", "DQ15", "DQSU_t", "DQSU_c", "DQSL_t", "DQSL_c" };
+        private readonly string[] OutputKeywords = { "DQ0", "DQ1", "DQ2", "DQ3", "DQ4", "DQ5", "DQ6", "DQ7", "DQ8", "DQ9", "DQ10", "DQ11", "DQ12", "DQ13", "DQ14", "DQ15", "DQSU_t", "DQSU_c", "DQSL_t", "DQSL_c", "DQS_t", "DQS_c" };
 
         private readonly string[] outputPinsDQ8toDQ15 = { "DQ8", "DQ9", "DQ10", "DQ11", "DQ12", "DQ13", "DQ14", "DQ15", "DQSU_t", "DQSU_c" };
         private readonly string[] outputPinsDQ0toDQ7 = { "DQ0", "DQ1", "DQ2", "DQ3", "DQ4", "DQ5", "DQ6", "DQ7", "DQSL_t", "DQSL_c" };
@@ -158,7 +158,7 @@ namespace Lansavex
 
         private void setValueByPinName(string pinName, bool value)
         {
-            _memInputList.Find(x => x.MemInputName == pinName).Value = value;
+            _memInputList.FindAll(x => x.MemInputName == pinName).ForEach(x => x.Value = value);
         }
 
         private string getIOpinNameByCell(string cell)
@@ -639,7 +639,7 @@ namespace Lansavex
                     break;
                 case "DQ7":
                 case "DQ15":
-                    faultyInputCells.Add(getCellByPinName("DBIU_n"));
+                    faultyInputCells.Add(getCellByPinName(memoryType == MemoryType.X16 ? "DBIU_n" : "BG1"));
                     faultyInputCells.Add(getCellByPinName("DBIL_n"));
                     faultyInputCells.Add(getCellByPinName("CLK_t"));
                     break;
@@ -714,7 +714,6 @@ namespace Lansavex
             {
                 _memOutputList.ElementAt(i).Value = temp[i];
             }
-            if (memoryType == MemoryType.X16)
             {
                 List<bool> exps = new List<bool>();
                 List<bool> measured = new List<bool>();
@@ -742,7 +741,6 @@ namespace Lansavex
         /// </summary>
         public bool verifyPassed()
         {
-            if (memoryType == MemoryType.X16)
             {
                 foreach (MemoryOutput o in _memOutputList)
                 {

@@ -117,7 +117,7 @@ namespace Lansavex
                     if (CountMismatchedPixels(firstLineWithOffset, measured[0]) < count)
                     {
                         // so the first line is shifted (assuming that other pixels will work fine)
-                        detectedShift = patterns.FrameOffset;
+                        detectedShift = patterns.FrameOffsetPixels;
                     }
                 }
 

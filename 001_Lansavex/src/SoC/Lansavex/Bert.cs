@@ -379,8 +379,8 @@ namespace Lansavex
 						centerYSum += y;
 						countCenter++;
 					}
-			centerx = centerXSum / countCenter;
-			centery = centerYSum / countCenter;
+			centerx = countCenter > 0 ? centerXSum / countCenter : width / 2;
+			centery = countCenter > 0 ? centerYSum / countCenter : height / 2;
 
 			// Creating temporary extrapolated matrix
 
@@ -487,6 +487,7 @@ namespace Lansavex
 						color = gradientPalette.GetPixel(errors, 0);
 					eye.SetPixel(x, y, color);
 				}
+			gradientPalette.Dispose();
 
 			// draws limit mask onto eye image
 			if (drawLimit && marginX > 0 && marginY > 0)
@@ -509,6 +510,7 @@ namespace Lansavex
 				var legendSize = new Size(EyeImage.LegendWidth,
 					(int)Math.Round((eyeOnly.Height*EyeImage.LegendHeightRatio)));
 				eye = DrawLegend(eye, legendPosition, legendSize);
+				eyeOnly.Dispose();
 			}
 
 			// save in PNG format		
@@ -520,13 +522,17 @@ namespace Lansavex
 			{
 				throw new LansavexException("Unable to save eye image. Check path.", ex);
 			}
+			finally
+			{
+				eye.Dispose();
+			}
 		}
 
 		// target mask to filter the eye
 		private static Bitmap DrawLimitMask(Bitmap bmp, double marginX, double marginY)
 		{
 			var eye = bmp;
-			var brush = new SolidBrush(EyeImage.LimitColor);
+			using (var brush = new SolidBrush(EyeImage.LimitColor))
 			using (var path = new GraphicsPath())
 			using (Graphics gr = Graphics.FromImage(eye))
 			using (var pen = new Pen(EyeImage.LimitBorderColor)) // draw limit mask
@@ -566,14 +572,14 @@ namespace Lansavex
 				// creating legend
 				ColorBlend legendcolors = EyeImage.EyeLegendColors;
 
-				var legendbrush = new LinearGradientBrush(
+				using (var legendbrush = new LinearGradientBrush(
 					new Point(markZero.X, markZero.Y - 1), // y - 1: the legend is a little bit higher to avoid ugly legend border
 					new Point(markZero.X, markZero.Y + size.Height),
 					Color.Yellow,
 					Color.Green)
 				{
 					InterpolationColors = legendcolors
-				};
+				})
 
 				// drawing legend
 				gr.FillRectangle(legendbrush, markZero.X, markZero.Y, size.Width, size.Height);
@@ -639,7 +645,7 @@ namespace Lansavex
 					int y = (int) Math.Round(((double) markZeroY) + div*step);
 					var start = new Point(x, y);
 					var end = new Point(x + width - 1, y);
-					gr.DrawLine(new Pen(gridcolor), start, end);
+					using (var pen = new Pen(gridcolor)) gr.DrawLine(pen, start, end);
 					start.X -= EyeImage.MarkMarginX;
 					start.X -= (int) textSize.Width;
 					start.Y -= font.Height/2;
@@ -652,11 +658,11 @@ namespace Lansavex
 					double unitCount = EyeImage.LimitY*2.0/divisions;
 					var value = (EyeImage.LimitY - div*unitCount).ToString(CultureInfo.InvariantCulture);
 					SizeF textSize = gr.MeasureString(value, font);
-					int x = (int) Math.Round(((double) markZeroX) + div*step);
+					int x = (int) Math.Round(((double) markZeroX) + div*(width - 1.0)/divisions);
 					int y = markZeroY;
 					var start = new Point(x, y);
 					var end = new Point(x, y + height - 1);
-					gr.DrawLine(new Pen(gridcolor), start, end);
+					using (var pen = new Pen(gridcolor)) gr.DrawLine(pen, start, end);
 					end.X -= (int) textSize.Width/2;
 					end.Y += EyeImage.MarkMarginY;
 					gr.DrawString(value, font, brush, end);
@@ -709,12 +715,12 @@ namespace Lansavex
 			{
 				ColorBlend ceyeBlend = EyeImage.EyePaletteColors;
                 
-				var b = new LinearGradientBrush(new Point(0, 0), new Point(maxMeasuredValue, 0), Color.Red,
+				using (var b = new LinearGradientBrush(new Point(0, 0), new Point(maxMeasuredValue, 0), Color.Red,
 					Color.Blue)
 				{
 					InterpolationColors = ceyeBlend
-				};
-				var pen = new Pen(b);
+				})
+				using (var pen = new Pen(b))
 
 				gr.DrawLine(pen, 0, 0, maxMeasuredValue, 0);
 			}
@@ -1041,7 +1047,8 @@ namespace Lansavex
 
 			public bool Equals(OptionSetTuple other)
 			{
-				return other.Option == Option
+				return other.DeviceName == DeviceName
+					   && other.Option == Option
 					   && other.Value == Value;
 			}
 

@@ -157,7 +157,7 @@ namespace Lansavex
                     dataOutWriteList.ToArray(), dataIn, true);
 
                 var data = 0;
-                var shiftCount = _adrRegSize;
+                var shiftCount = Constants.DefaultI2CDataRegSize;
                 var retList = new List<int>();
                 foreach (int index in readDataIndex)
                 {
@@ -168,7 +168,7 @@ namespace Lansavex
                     {
                         retList.Add(data);
                         data = 0;
-                        shiftCount = _adrRegSize;
+                        shiftCount = Constants.DefaultI2CDataRegSize;
                     }
                 }
 

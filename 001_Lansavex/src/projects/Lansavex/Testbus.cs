@@ -657,6 +657,7 @@ namespace Lansavex
             }
             catch (Exception ex)
             {
+                scanchainPtrList.ForEach(_provider.InvokeDisposeScanchain);
                 throw new LansavexException("Cannot create testbus", ex);
             }
         }
@@ -1081,7 +1082,7 @@ namespace Lansavex
             {
                 return base.ToString() + ": " +
                     (IsResolved() ? instrumentIndex.ToString() :
-                        "typeIndex: " + typeIndex + ", id:" + String.Join(",", ids ?? new String[0]) + ", cells: " + cells);
+                        "typeIndex: " + typeIndex + ", id:" + String.Join(",", ids ?? new String[0]) + ", cells: " + String.Join(",", cells ?? new int[0]));
             }
         }
     }

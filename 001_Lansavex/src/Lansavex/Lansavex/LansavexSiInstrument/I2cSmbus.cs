@@ -606,7 +606,7 @@ namespace Lansavex
                A   A   A    A    A   A   A   A    ACK
                Where the bits denoted with ‘A’ are the 10 address bits: “AAAAAAAAAA”. */
 
-            if ((i2cAddress < 0) || (i2cAddress >= _max10BitAddress))
+            if ((i2cAddress < 0) || (i2cAddress > _max10BitAddress))
             {
                 throw new LansavexException("I2C/SMBus slave address is incorrect: " + i2cAddress);
             }

@@ -152,7 +152,7 @@ namespace Lansavex
                     break;
                 }
 
-                if (stringBuilder.Length + 1024 > maxLength)
+                if (stringBuilder.Length + fetchedString.Length > maxLength)
                 {
                     // Remaining data exceeds maximum length
                     stringBuilder.Append("<TRUNCATED>");

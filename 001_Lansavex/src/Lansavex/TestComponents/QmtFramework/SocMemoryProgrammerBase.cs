@@ -140,7 +140,7 @@ namespace Lansavex
             ulong bufferAddress = 0, bufferSize = 0;
             _provider.InvokeEmuInstrumentDataBufferAddress(host, out bufferAddress, out bufferSize);
 
-            if (byteCount == 0) { byteCount = (uint)new FileInfo(pathToFile).Length; }
+            if (byteCount == 0) { byteCount = (uint)(new FileInfo(pathToFile).Length - fileOffset); }
             ReportInfo("Program  file " + pathToFile + "\r\n    file offset:  0x" + fileOffset.ToString("X") + "\r\n    flash offset: 0x" + startAddress.ToString("X") + "\r\n    bytes: " + byteCount.ToString());
 
             while (bytesTransferred < byteCount)
@@ -178,7 +178,7 @@ namespace Lansavex
 
             _provider.InvokeEmuInstrumentDataBufferAddress(host, out bufferAddress, out bufferSize);
 
-            if (byteCount == 0) { byteCount = (uint)new FileInfo(pathToFile).Length; }
+            if (byteCount == 0) { byteCount = (uint)(new FileInfo(pathToFile).Length - fileOffset); }
             ReportInfo("Verify  file " + pathToFile + " \r\n    file offset:  0x" + fileOffset.ToString("X") + "\r\n    flash offset: 0x" + startAddress.ToString("X") + "\r\n    bytes: " + byteCount.ToString());
 
             // Use upper half of data buffer for devolped data
@@ -239,7 +239,12 @@ namespace Lansavex
             _provider.InvokeEmuInstrumentExecTOSCmd(host, enableDCacheCommand, out result, outputErrorStatus, outputSuccessStatus);
             if (result != 0) { throw new LansavexException("Failed TOS command: Unprotect"); }
 
-            return aFlash.UnprotectFlash(startSector, byteCount);
+            bool iResult = aFlash.UnprotectFlash(startSector, byteCount);
+
+            _provider.InvokeEmuInstrumentExecTOSCmd(host, disableDCacheCommand, out result, outputErrorStatus, outputSuccessStatus);
+            if (result != 0) { throw new LansavexException("Failed TOS command: Disable DCACHE"); }
+
+            return iResult;
         }
 
         public void Erase(uint startAddress, uint endAddress)

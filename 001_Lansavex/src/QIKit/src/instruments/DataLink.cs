@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Lansavex
 {
     abstract class DataLink
@@ -51,7 +53,18 @@ namespace Lansavex
         {
             _provider.InvokeEmuInstrumentCoreHold(_host);
 
-            _provider.InvokeEmuInstrumentReadMemory(_host, address, bytes, filepath);
+            // The core writes a whole file: a part read at an offset goes through a file of its own
+            string partPath = fileOffset == 0 ? filepath : Path.GetTempFileName();
+            _provider.InvokeEmuInstrumentReadMemory(_host, address, bytes, partPath);
+            if (partPath != filepath)
+            {
+                using (var file = new FileStream(filepath, FileMode.OpenOrCreate))
+                {
+                    file.Seek(fileOffset, SeekOrigin.Begin);
+                    file.Write(File.ReadAllBytes(partPath), 0, (int)bytes);
+                }
+                File.Delete(partPath);
+            }
 
             _provider.InvokeEmuInstrumentCoreContinue(_host);
         }

@@ -274,7 +274,7 @@ namespace Lansavex
             int index = (int)DSP.Analyze.FindMaxPosition(spectrum);
             int DcEndIndex = 2;
             
-            while (spectrum[DcEndIndex] < spectrum[DcEndIndex - 1] && DcEndIndex < spectrum.Length)
+            while (DcEndIndex < spectrum.Length && spectrum[DcEndIndex] < spectrum[DcEndIndex - 1])
                 DcEndIndex++;
 
             int absDcEndIndex = DcEndIndex;
@@ -303,14 +303,14 @@ namespace Lansavex
             }
 
             // compute the index of the left freq
-            int fLeftFreqIndex = index - FundamentalSignalBins;
-            while (spectrum[fLeftFreqIndex] < spectrum[fLeftFreqIndex + 1] && fLeftFreqIndex > 0)
+            int fLeftFreqIndex = Math.Max(0, index - FundamentalSignalBins);
+            while (fLeftFreqIndex > 0 && spectrum[fLeftFreqIndex] < spectrum[fLeftFreqIndex + 1])
                 fLeftFreqIndex--;
             fLeftFreqIndex = fLeftFreqIndex + 1;
 
             // compute the index of the right freq
-            int fRightFreqIndex = index + FundamentalSignalBins;
-            while (spectrum[fRightFreqIndex] < spectrum[fRightFreqIndex - 1] && fRightFreqIndex < spectrum.Length)
+            int fRightFreqIndex = Math.Min(spectrum.Length - 1, index + FundamentalSignalBins);
+            while (fRightFreqIndex < spectrum.Length && spectrum[fRightFreqIndex] < spectrum[fRightFreqIndex - 1])
                 fRightFreqIndex++;
             fRightFreqIndex = fRightFreqIndex - 1;
 
@@ -497,7 +497,7 @@ namespace Lansavex
             else
             {
                 int samplesInPeriod = (int)(samplingFreq / testWaveFreq);
-                frameLength = dacWindowMultiplier * samplesInPeriod;
+                frameLength = Math.Min(dacWindowMultiplier, MAX_PATTERN_SIZE / samplesInPeriod) * samplesInPeriod;
             }
 
             double pulsation = 2 * Math.PI;

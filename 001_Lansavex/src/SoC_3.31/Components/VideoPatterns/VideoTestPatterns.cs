@@ -257,11 +257,11 @@ namespace Lansavex.VideoPatterns
 
             int _blockHeight = BlockHeight > 1 ? BlockHeight - 1 : 1;
 
-            uint redUp = (uint)(((StartColor >> 16) & 0xff) - ((EndColor >> 16) & 0xff)) / (uint)_blockHeight;
-            uint greenUp = (uint)(((StartColor >> 8) & 0xff) - ((EndColor >> 8) & 0xff)) / (uint)_blockHeight;
-            uint blueUp = (uint)((StartColor & 0xff) - (EndColor & 0xff)) / (uint)_blockHeight;
+            int redUp = ((int)((StartColor >> 16) & 0xff) - (int)((EndColor >> 16) & 0xff)) / _blockHeight;
+            int greenUp = ((int)((StartColor >> 8) & 0xff) - (int)((EndColor >> 8) & 0xff)) / _blockHeight;
+            int blueUp = ((int)(StartColor & 0xff) - (int)(EndColor & 0xff)) / _blockHeight;
 
-            uint upPerLineCoeff = (redUp << 16) | (greenUp << 8) | blueUp;
+            uint upPerLineCoeff = (uint)((redUp << 16) + (greenUp << 8) + blueUp);
 
             uint startColor = StartColor;
 

@@ -232,7 +232,7 @@ namespace Lansavex
                 int wordCnt = dataProgrammed % 4 == 0 ? dataProgrammed / 4 : (dataProgrammed / 4) + 1;
                 WriteLongBuffer0WithData(programWordData, wordCnt);
                 // number of pages to be programmed
-                int pageCnt = dataProgrammed % 256 == 0 ? (dataProgrammed / 256) : (dataProgrammed / 256) + 1;
+                int pageCnt = dataProgrammed % (int)FlashModel.PageSize == 0 ? (dataProgrammed / (int)FlashModel.PageSize) : (dataProgrammed / (int)FlashModel.PageSize) + 1;
                 if (bufferFree == false)
                 {
                     ProgramWaitTimeout(currentAddress - dataProgrammed + startAddress);
@@ -252,7 +252,7 @@ namespace Lansavex
                 wordCnt = dataProgrammed % 4 == 0 ? dataProgrammed / 4 : (dataProgrammed / 4) + 1;
                 WriteLongBuffer1WithData(programWordData, wordCnt);
                 // number of pages to be programmed
-                pageCnt = dataProgrammed % 256 == 0 ? dataProgrammed / 256 : (dataProgrammed / 256) + 1;
+                pageCnt = dataProgrammed % (int)FlashModel.PageSize == 0 ? dataProgrammed / (int)FlashModel.PageSize : (dataProgrammed / (int)FlashModel.PageSize) + 1;
                 ProgramWaitTimeout(currentAddress - dataProgrammed + startAddress);
                 ProgramBuffer((uint)pageCnt, 1, currentAddress + startAddress);
                 currentAddress = currentAddress + (uint)dataProgrammed;

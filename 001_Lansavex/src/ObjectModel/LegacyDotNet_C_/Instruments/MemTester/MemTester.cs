@@ -630,8 +630,10 @@ namespace Lansavex
 
             if (drawAxes)
             {
+                Bitmap eyeOnly = eye;
                 eye = CreateBackground(eye, EyeImage.MarginX * 2, EyeImage.MarginY,
                     EyeImage.MarginX, EyeImage.MarginY);
+                eyeOnly.Dispose();
 
                 Font fnt = EyeImage.TextFont;
                 Brush brush = EyeImage.TextBrush;
@@ -675,6 +677,10 @@ namespace Lansavex
             catch (Exception e)
             {
                 throw new LansavexException("Unable to save eye image. Check path.", e);
+            }
+            finally
+            {
+                eye.Dispose();
             }
         }
 

@@ -52,7 +52,7 @@ namespace Lansavex
             var barWidth = Math.Max(1, toX(1) - toX(0) - 2);
             for (var i = 0; i < y.Length; i++)
             {
-                graphics.FillRectangle(y[i] > limit ? Brushes.Firebrick : Brushes.SteelBlue, toX(x[i]) - barWidth / 2, toY(y[i]), barWidth, toY(0) - toY(y[i]));
+                graphics.FillRectangle(y[i] > limit ? Brushes.Firebrick : Brushes.SteelBlue, toX(x[i]) - barWidth / 2, Math.Min(toY(y[i]), toY(0)), barWidth, Math.Abs(toY(0) - toY(y[i])));
             }
             using (var limitPen = new Pen(Color.DarkOrange, 2))
             {

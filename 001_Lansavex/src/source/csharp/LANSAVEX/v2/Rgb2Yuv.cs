@@ -14,9 +14,10 @@ namespace Lansavex
                 byte GREEN0 = (byte)((pixelData[numOfPixels] >> 8) & 0xff);
                 byte BLUE0 = (byte)((pixelData[numOfPixels]) & 0xff);
 
-                byte RED1 = (byte)((pixelData[numOfPixels + 1] >> 16) & 0xff);
-                byte GREEN1 = (byte)((pixelData[numOfPixels + 1] >> 8) & 0xff);
-                byte BLUE1 = (byte)((pixelData[numOfPixels + 1]) & 0xff);
+                uint pixel1 = numOfPixels + 1 < pixelData.Length ? pixelData[numOfPixels + 1] : pixelData[numOfPixels];
+                byte RED1 = (byte)((pixel1 >> 16) & 0xff);
+                byte GREEN1 = (byte)((pixel1 >> 8) & 0xff);
+                byte BLUE1 = (byte)((pixel1) & 0xff);
 
                 int Y0 = (int)(((0.257f * RED0) + (0.504f * GREEN0) + (0.098f * BLUE0)) + 16f);
                 int U = (int)((-(0.148f * RED0) - (0.291f * GREEN0) + (0.439f * BLUE0)) + 128f);
@@ -34,7 +35,8 @@ namespace Lansavex
                 Y1 = (Y1 > 255) ? 255 : Y1;
 
                 convertedPixelData[numOfPixels] = (uint)(Y0 << 8 | U);
-                convertedPixelData[numOfPixels + 1] = (uint)(Y1 << 8 | V);
+                if (numOfPixels + 1 < pixelData.Length)
+                    convertedPixelData[numOfPixels + 1] = (uint)(Y1 << 8 | V);
             }
 
             return convertedPixelData;

@@ -195,7 +195,7 @@ namespace Lansavex
             {
                 for (int i = 0; i < locationsRead.Length; i++)
                 {
-                    readValues[i] = readBackValues[writeLocationsLength * 2 + i] == 1;
+                    readValues[i] = readBackValues[cellList.Count - locationsRead.Length + i] == 1;
                 }
             }
             valuesRead = readValues;
