@@ -619,6 +619,7 @@ namespace Lansavex
 			Font font = EyeImage.TextFont;
 			Brush brush = EyeImage.TextBrush;
 			using (Graphics gr = Graphics.FromImage(eye))
+			using (var gridPen = new Pen(gridcolor))
 			{
 				// getting mark size
 				SizeF unitXsize = gr.MeasureString(EyeImage.AxisUnitX, font);
@@ -645,7 +646,7 @@ namespace Lansavex
 					int y = (int) Math.Round(((double) markZeroY) + div*step);
 					var start = new Point(x, y);
 					var end = new Point(x + width - 1, y);
-					using (var pen = new Pen(gridcolor)) gr.DrawLine(pen, start, end);
+					gr.DrawLine(gridPen, start, end);
 					start.X -= EyeImage.MarkMarginX;
 					start.X -= (int) textSize.Width;
 					start.Y -= font.Height/2;
@@ -662,7 +663,7 @@ namespace Lansavex
 					int y = markZeroY;
 					var start = new Point(x, y);
 					var end = new Point(x, y + height - 1);
-					using (var pen = new Pen(gridcolor)) gr.DrawLine(pen, start, end);
+					gr.DrawLine(gridPen, start, end);
 					end.X -= (int) textSize.Width/2;
 					end.Y += EyeImage.MarkMarginY;
 					gr.DrawString(value, font, brush, end);
