@@ -64,33 +64,33 @@ namespace App.Licensing
 
         private void ActivateButton_Click(object sender, EventArgs e)
         {
-            string text = string.Empty;
+            string licenseText = string.Empty;
             activateButton.Enabled = false;
             base.Cursor = Cursors.WaitCursor;
             
-            bool flag = license.ProcessActivateInstallationLicenseFileResponse(responseTextBox.Text, ref text);
+            bool processed = license.ProcessActivateInstallationLicenseFileResponse(responseTextBox.Text, ref licenseText);
             
             activateButton.Enabled = true;
             base.Cursor = Cursors.Default;
-            string text2 = licenseTypeName + StringTable.TextSlot218();
-            if (!flag)
+            string caption = licenseTypeName + StringTable.TextSlot218();
+            if (!processed)
             {
-                MessageBox.Show(this, StringTable.TextSlot219() + license.LastError.ErrorString, text2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show(this, StringTable.TextSlot219() + license.LastError.ErrorString, caption, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
-            else if (license.SaveAndValidateLicense(text))
+            else if (license.SaveAndValidateLicense(licenseText))
             {
-                MessageBox.Show(this, StringTable.TextSlot220(), text2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show(this, StringTable.TextSlot220(), caption, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 license.ResetSessionCode();
                 Close();
             }
             else if (license is OnlineLicense)
             {
-                string text3 = (license.LastError.ErrorNumber != 0) ? string.Format(StringTable.TextSlot221(), license.LastError.ErrorNumber, license.LastError.ErrorString) : StringTable.TextSlot2();
-                MessageBox.Show(this, StringTable.TextSlot222() + text3, text2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                string errorDetails = (license.LastError.ErrorNumber != 0) ? string.Format(StringTable.TextSlot221(), license.LastError.ErrorNumber, license.LastError.ErrorString) : StringTable.TextSlot2();
+                MessageBox.Show(this, StringTable.TextSlot222() + errorDetails, caption, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
             else
             {
-                MessageBox.Show(this, StringTable.TextSlot219() + license.LastError.ErrorString, text2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show(this, StringTable.TextSlot219() + license.LastError.ErrorString, caption, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
         }
 
@@ -116,8 +116,8 @@ namespace App.Licensing
 
         private void GenerateRequestButton_Click(object sender, EventArgs e)
         {
-            int result = 0;
-            string text = passwordTextBox.Text;
+            int licenseId = 0;
+            string password = passwordTextBox.Text;
 
             
             license.ResetSessionCode();
@@ -127,7 +127,7 @@ namespace App.Licensing
                 MessageBox.Show(this, StringTable.TextSlot223(), StringTable.TextSlot224(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 licenseIdTextBox.Focus();
             }
-            else if (!int.TryParse(licenseIdTextBox.Text, out result))
+            else if (!int.TryParse(licenseIdTextBox.Text, out licenseId))
             {
                 MessageBox.Show(this, StringTable.TextSlot225(), StringTable.TextSlot224(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 licenseIdTextBox.Focus();
@@ -141,8 +141,7 @@ namespace App.Licensing
             {
                 generateRequestButton.Enabled = false;
                 base.Cursor = Cursors.WaitCursor;
-                string text2 = license.GetActivationInstallationLicenseFileRequest(result,text);
-                requestTextBox.Text = text2;
+                requestTextBox.Text = license.GetActivationInstallationLicenseFileRequest(licenseId, password);
                 generateRequestButton.Enabled = true;
                 base.Cursor = Cursors.Default;
                 copyRequestButton.Enabled = true;
@@ -179,10 +178,9 @@ namespace App.Licensing
             saveFileDialog.Title = StringTable.TextSlot228();
             saveFileDialog.FileName = StringTable.TextSlot229();
             saveFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            SaveFileDialog saveFileDialog2 = saveFileDialog;
-            if (saveFileDialog2.ShowDialog() == DialogResult.OK)
+            if (saveFileDialog.ShowDialog() == DialogResult.OK)
             {
-                new ManualRequestFile(requestTextBox.Text, saveFileDialog2.FileName).Save();
+                new ManualRequestFile(requestTextBox.Text, saveFileDialog.FileName).Save();
             }
         }
 
@@ -191,12 +189,11 @@ namespace App.Licensing
             OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.Filter = StringTable.TextSlot230();
             openFileDialog.FileName = StringTable.TextSlot231();
-            OpenFileDialog openFileDialog2 = openFileDialog;
-            if (openFileDialog2.ShowDialog() == DialogResult.OK)
+            if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
                 try
                 {
-                    responseTextBox.Text = File.ReadAllText(openFileDialog2.FileName);
+                    responseTextBox.Text = File.ReadAllText(openFileDialog.FileName);
                 }
                 catch (Exception ex)
                 {

@@ -5,20 +5,18 @@ using System.Linq;
 using com.garravan.Client.Licensing;
 
 namespace App.Licensing {
-    static class C {
-        internal enum LicenseStatusCode { Valid, NotLicensed, Invalid }
-    }
+    enum LicenseStatusCode { Valid, NotLicensed, Invalid }
 
     class LicenseStatus {
-        private readonly C.LicenseStatusCode code;
+        private readonly LicenseStatusCode code;
         private readonly string message;
 
-        public LicenseStatus(C.LicenseStatusCode code, string message) {
+        public LicenseStatus(LicenseStatusCode code, string message) {
             this.code = code;
             this.message = message;
         }
 
-        public C.LicenseStatusCode GetCode() {
+        public LicenseStatusCode GetCode() {
             return code;
         }
 
@@ -118,9 +116,9 @@ namespace App.Licensing {
 
         public LicenseStatus GetStatus() {
             if (!HasLicense()) {
-                return new LicenseStatus(C.LicenseStatusCode.NotLicensed, LastError.ErrorString);
+                return new LicenseStatus(LicenseStatusCode.NotLicensed, LastError.ErrorString);
             }
-            return IsValid() ? new LicenseStatus(C.LicenseStatusCode.Valid, "") : new LicenseStatus(C.LicenseStatusCode.Invalid, LastError.ErrorString);
+            return IsValid() ? new LicenseStatus(LicenseStatusCode.Valid, "") : new LicenseStatus(LicenseStatusCode.Invalid, LastError.ErrorString);
         }
 
         /// <summary>The feature of a product model; true when the licence grants it.</summary>

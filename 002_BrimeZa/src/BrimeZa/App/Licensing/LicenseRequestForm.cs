@@ -14,7 +14,7 @@ namespace App.Licensing
 
         
 
-        private bool isActivationRequest ;
+        private bool isActivationRequest;
 
        
 
@@ -71,56 +71,54 @@ namespace App.Licensing
         else
         {
             licenseIdTextBox.Text = StringTable.TextSlot270();
-            copyRequestButton.Enabled = (false);
-            activationPageButton.Enabled = (false);
-            saveRequestButton.Enabled = (false);
-            pasteResponseButton.Enabled = (false);
-            loadResponseButton.Enabled = (false);
-            processResponseButton.Enabled = (false);
-            responseTextBox.Enabled = (false);
+            copyRequestButton.Enabled = false;
+            activationPageButton.Enabled = false;
+            saveRequestButton.Enabled = false;
+            pasteResponseButton.Enabled = false;
+            loadResponseButton.Enabled = false;
+            processResponseButton.Enabled = false;
+            responseTextBox.Enabled = false;
             return;
         }
-        base.Text = (base.Text + StringTable.TextSlot55() + this.license.GetLicenseTypeName() + StringTable.TextSlot271());
+        base.Text = base.Text + StringTable.TextSlot55() + this.license.GetLicenseTypeName() + StringTable.TextSlot271();
         this.license.ResetSessionCode();
-        pasteResponseButton.Enabled = (true);
+        pasteResponseButton.Enabled = true;
         if (license is OfflineLicenseClient && !this.license.IsActivated() || this.license.LicenseID != licenseId)
         {
-            string text = this.license.GetActivationInstallationLicenseFileRequest(licenseId, password);
-            requestTextBox.Text = (text);
+            requestTextBox.Text = this.license.GetActivationInstallationLicenseFileRequest(licenseId, password);
             isActivationRequest = true;
             return;
         }
-        string text2 = this.license.GetLicenseRefreshRequest();
-        requestTextBox.Text = (text2);
+        requestTextBox.Text = this.license.GetLicenseRefreshRequest();
         isActivationRequest = false;
     }
 
         private void ProcessResponseButton_Click(object sender, EventArgs e)
         {
-            string text = string.Empty;
-            bool flag = false;
-            processResponseButton.Enabled = (false);
+            string licenseText = string.Empty;
+            bool processed = false;
+            processResponseButton.Enabled = false;
             base.Cursor = Cursors.WaitCursor;
             if (isActivationRequest)
             {
-                flag = license.ProcessActivateInstallationLicenseFileResponse(responseTextBox.Text, ref text);
+                processed = license.ProcessActivateInstallationLicenseFileResponse(responseTextBox.Text, ref licenseText);
             }
             else
             {
-                flag = license.ProcessLicenseRefreshResponse(responseTextBox.Text, ref text);
+                processed = license.ProcessLicenseRefreshResponse(responseTextBox.Text, ref licenseText);
             }
-            processResponseButton.Enabled = (true);
+            processResponseButton.Enabled = true;
             base.Cursor = Cursors.Default;
-            string text2 = license.GetLicenseTypeName() + StringTable.TextSlot272();
-            if (flag && license.SaveAndValidateLicense(text))
+            string caption = license.GetLicenseTypeName() + StringTable.TextSlot272();
+            if (processed && license.SaveAndValidateLicense(licenseText))
             {
-                MessageBox.Show(this, StringTable.TextSlot273(), text2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show(this, StringTable.TextSlot273(), caption, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 license.ResetSessionCode();
                 Close();
             }
             else
             {
-                MessageBox.Show(this, StringTable.TextSlot274() + license.LastError.ErrorString, text2, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                MessageBox.Show(this, StringTable.TextSlot274() + license.LastError.ErrorString, caption, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
             }
         }
 
@@ -156,10 +154,9 @@ namespace App.Licensing
             saveFileDialog.Title = StringTable.TextSlot228();
             saveFileDialog.FileName = StringTable.TextSlot229();
             saveFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-            SaveFileDialog saveFileDialog2 = saveFileDialog;
-            if (saveFileDialog2.ShowDialog() == DialogResult.OK)
+            if (saveFileDialog.ShowDialog() == DialogResult.OK)
             {
-                new ManualRequestFile(requestTextBox.Text, saveFileDialog2.FileName).Save();
+                new ManualRequestFile(requestTextBox.Text, saveFileDialog.FileName).Save();
             }
         }
 
@@ -168,12 +165,11 @@ namespace App.Licensing
             OpenFileDialog openFileDialog = new OpenFileDialog();
             openFileDialog.Filter = StringTable.TextSlot230();
             openFileDialog.FileName = StringTable.TextSlot231();
-            OpenFileDialog openFileDialog2 = openFileDialog;
-            if (openFileDialog2.ShowDialog() == DialogResult.OK)
+            if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
                 try
                 {
-                    responseTextBox.Text = File.ReadAllText(openFileDialog2.FileName);
+                    responseTextBox.Text = File.ReadAllText(openFileDialog.FileName);
                 }
                 catch (Exception ex)
                 {
@@ -212,31 +208,31 @@ namespace App.Licensing
             responseGroupBox.SuspendLayout();
             SuspendLayout();
             processResponseButton.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
-            processResponseButton.Enabled = (false);
+            processResponseButton.Enabled = false;
             processResponseButton.Location = new Point(273, 419);
             processResponseButton.Name = StringTable.TextSlot276();
             processResponseButton.Size = new Size(105, 23);
             processResponseButton.TabIndex = 8;
             processResponseButton.Text = StringTable.TextSlot277();
-            processResponseButton.UseVisualStyleBackColor = (true);
+            processResponseButton.UseVisualStyleBackColor = true;
             processResponseButton.Click += ProcessResponseButton_Click;
             licenseIdTextBox.Anchor = (AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
             licenseIdTextBox.Location = new Point(77, 12);
             licenseIdTextBox.MaxLength = 10;
             licenseIdTextBox.Name = StringTable.TextSlot238();
-            licenseIdTextBox.ReadOnly = (true);
+            licenseIdTextBox.ReadOnly = true;
             licenseIdTextBox.Size = new Size(168, 20);
             licenseIdTextBox.TabIndex = 1;
             responseTextBox.Anchor = (AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
             responseTextBox.Location = new Point(5, 33);
             responseTextBox.MaxLength = 0;
-            responseTextBox.Multiline = (true);
+            responseTextBox.Multiline = true;
             responseTextBox.Name = StringTable.TextSlot278();
             responseTextBox.ScrollBars = ScrollBars.Both;
             responseTextBox.Size = new Size(431, 125);
             responseTextBox.TabIndex = 0;
             responseTextBox.TextChanged += ResponseTextBox_TextChanged;
-            licenseIdLabel.AutoSize = (true);
+            licenseIdLabel.AutoSize = true;
             licenseIdLabel.Location = new Point(10, 15);
             licenseIdLabel.Name = StringTable.TextSlot243();
             licenseIdLabel.Size = new Size(61, 13);
@@ -248,7 +244,7 @@ namespace App.Licensing
             activationPageButton.Size = new Size(154, 23);
             activationPageButton.TabIndex = 5;
             activationPageButton.Text = StringTable.TextSlot280();
-            activationPageButton.UseVisualStyleBackColor = (true);
+            activationPageButton.UseVisualStyleBackColor = true;
             activationPageButton.Click += ActivationPageButton_Click;
             requestGroupBox.Anchor = (AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right);
             requestGroupBox.Controls.Add(requestTextBox);
@@ -257,17 +253,17 @@ namespace App.Licensing
             requestGroupBox.Name = StringTable.TextSlot249();
             requestGroupBox.Size = new Size(445, 144);
             requestGroupBox.TabIndex = 3;
-            requestGroupBox.TabStop = (false);
+            requestGroupBox.TabStop = false;
             requestGroupBox.Text = StringTable.TextSlot281();
             requestTextBox.Anchor = (AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
             requestTextBox.Location = new Point(6, 19);
-            requestTextBox.Multiline = (true);
+            requestTextBox.Multiline = true;
             requestTextBox.Name = StringTable.TextSlot282();
-            requestTextBox.ReadOnly = (true);
+            requestTextBox.ReadOnly = true;
             requestTextBox.ScrollBars = ScrollBars.Both;
             requestTextBox.Size = new Size(433, 119);
             requestTextBox.TabIndex = 0;
-            requestLabel.AutoSize = (true);
+            requestLabel.AutoSize = true;
             requestLabel.Location = new Point(3, 51);
             requestLabel.Name = StringTable.TextSlot283();
             requestLabel.Size = new Size(90, 13);
@@ -279,9 +275,9 @@ namespace App.Licensing
             copyRequestButton.Size = new Size(73, 23);
             copyRequestButton.TabIndex = 4;
             copyRequestButton.Text = StringTable.TextSlot255();
-            copyRequestButton.UseVisualStyleBackColor = (true);
+            copyRequestButton.UseVisualStyleBackColor = true;
             copyRequestButton.Click += CopyRequestButton_Click;
-            responseLabel.AutoSize = (true);
+            responseLabel.AutoSize = true;
             responseLabel.Location = new Point(7, 17);
             responseLabel.Name = StringTable.TextSlot285();
             responseLabel.Size = new Size(75, 13);
@@ -294,16 +290,16 @@ namespace App.Licensing
             responseGroupBox.Name = StringTable.TextSlot258();
             responseGroupBox.Size = new Size(443, 164);
             responseGroupBox.TabIndex = 6;
-            responseGroupBox.TabStop = (false);
+            responseGroupBox.TabStop = false;
             responseGroupBox.Text = StringTable.TextSlot287();
             pasteResponseButton.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
-            pasteResponseButton.Enabled = (false);
+            pasteResponseButton.Enabled = false;
             pasteResponseButton.Location = new Point(13, 419);
             pasteResponseButton.Name = StringTable.TextSlot260();
             pasteResponseButton.Size = new Size(73, 23);
             pasteResponseButton.TabIndex = 7;
             pasteResponseButton.Text = StringTable.TextSlot261();
-            pasteResponseButton.UseVisualStyleBackColor = (true);
+            pasteResponseButton.UseVisualStyleBackColor = true;
             pasteResponseButton.Click += PasteResponseButton_Click;
             closeButton.Anchor = (AnchorStyles.Bottom | AnchorStyles.Right);
             closeButton.DialogResult = DialogResult.Cancel;
@@ -312,21 +308,21 @@ namespace App.Licensing
             closeButton.Size = new Size(73, 23);
             closeButton.TabIndex = 0;
             closeButton.Text = StringTable.TextSlot263();
-            closeButton.UseVisualStyleBackColor = (true);
+            closeButton.UseVisualStyleBackColor = true;
             closeButton.Click += CloseButton_Click;
             saveRequestButton.Location = new Point(303, 202);
             saveRequestButton.Name = StringTable.TextSlot288();
             saveRequestButton.Size = new Size(154, 23);
             saveRequestButton.TabIndex = 9;
             saveRequestButton.Text = StringTable.TextSlot289();
-            saveRequestButton.UseVisualStyleBackColor = (true);
+            saveRequestButton.UseVisualStyleBackColor = true;
             saveRequestButton.Click += SaveRequestButton_Click;
             loadResponseButton.Location = new Point(92, 419);
             loadResponseButton.Name = StringTable.TextSlot290();
             loadResponseButton.Size = new Size(175, 23);
             loadResponseButton.TabIndex = 10;
             loadResponseButton.Text = StringTable.TextSlot291();
-            loadResponseButton.UseVisualStyleBackColor = (true);
+            loadResponseButton.UseVisualStyleBackColor = true;
             loadResponseButton.Click += LoadResponseButton_Click;
             AutoScaleDimensions = new SizeF(6f, 13f);
             AutoScaleMode = AutoScaleMode.Font;
@@ -344,9 +340,9 @@ namespace App.Licensing
             base.Controls.Add(requestGroupBox);
             base.Controls.Add(responseGroupBox);
             base.FormBorderStyle = FormBorderStyle.FixedDialog;
-            base.MaximizeBox = (false);
+            base.MaximizeBox = false;
             base.Name = StringTable.TextSlot292();
-            base.ShowInTaskbar = (false);
+            base.ShowInTaskbar = false;
             base.StartPosition = FormStartPosition.CenterParent;
             Text = StringTable.TextSlot293();
             requestGroupBox.ResumeLayout(false);

@@ -1,12 +1,11 @@
 using System;
-using App.Licensing;
-using sc = com.garravan.Client;
+using com.garravan.Client.Licensing;
 
 namespace App.Licensing {
     interface ILicenseValidator {
-        bool Validate (sc.Licensing.License license, int requiredMajor, int requiredMinor, string productCode, string productVersion, out string message);
-        bool Validate (sc.Licensing.License license, out string message);
-        bool Validate (sc.Licensing.License license);
+        bool Validate (License license, int requiredMajor, int requiredMinor, string productCode, string productVersion, out string message);
+        bool Validate (License license, out string message);
+        bool Validate (License license);
     }
     enum Tier { Basic, Standard = 1, Full = 10, }
 }

@@ -137,8 +137,7 @@ namespace App.Licensing {
             errorTextBox.Visible = true;
             if (currentLicense.HasLicense()) {
                 detailsTextBox.Text = currentLicense.GetDescription(true);
-                System.Windows.Forms.TextBox details = detailsTextBox;
-                details.Text = details.Text + StringTable.TextSlot59() + effectiveLicense.GetExtraInfo();
+                detailsTextBox.Text += StringTable.TextSlot59() + effectiveLicense.GetExtraInfo();
                 typeLabel.ForeColor = System.Drawing.SystemColors.WindowText;
                 typeLabel.Text = effectiveLicense.GetTypeText();
                 expirationLabel.Text = effectiveLicense.GetExpirationText();
@@ -264,7 +263,7 @@ namespace App.Licensing {
                             }
                             info = info + StringTable.TextSlot141() + feature.GetLimitText();
                         }
-                    } else if (effectiveLicense.GetStatus().GetCode() != C.LicenseStatusCode.Valid) {
+                    } else if (effectiveLicense.GetStatus().GetCode() != LicenseStatusCode.Valid) {
                         info += effectiveLicense.GetStatus().GetMessage();
                     }
                     System.Windows.Forms.ListViewItem item = new System.Windows.Forms.ListViewItem(new string[]{state, name, info});
@@ -323,9 +322,9 @@ namespace App.Licensing {
 
         private void RefreshLicense() {
             if (currentLicense is OnlineLicense) {
-                ((OnlineLicense)currentLicense).Refresh();
+                currentLicense.Refresh();
             } else if (currentLicense is LicenseRecord) {
-                if (!((LicenseRecord)currentLicense).Update(licenseStore)) {
+                if (!currentLicense.Update(licenseStore)) {
                     System.Windows.Forms.MessageBox.Show(this, StringTable.TextSlot144(), StringTable.TextSlot145(), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
                     return;
                 }
@@ -392,23 +391,23 @@ namespace App.Licensing {
         }
 
         private void localEditMenuItem_Click(object sender, System.EventArgs e) {
-            this.EditLicense((LicenseRecord)currentLicense);
+            this.EditLicense(currentLicense);
             this.RefreshView();
         }
 
         private void localActivateMenuItem_Click(object sender, System.EventArgs e) {
-            this.ActivateLicense((LicenseRecord)currentLicense);
+            this.ActivateLicense(currentLicense);
             this.RefreshView();
         }
 
         private void onlineEditMenuItem_Click(object sender, System.EventArgs e) {
-            this.EditLicense((OnlineLicense)currentLicense);
+            this.EditLicense(currentLicense);
             this.UpdateOnlineAvailability();
             this.RefreshView();
         }
 
         private void onlineActivateMenuItem_Click(object sender, System.EventArgs e) {
-            this.ActivateLicense((OnlineLicense)currentLicense);
+            this.ActivateLicense(currentLicense);
             this.UpdateOnlineAvailability();
             this.RefreshView();
         }
@@ -428,7 +427,7 @@ namespace App.Licensing {
         }
 
         private void onlineSettingsMenuItem_Click(object sender, System.EventArgs e) {
-            LicenseEditorDialog dialog = new LicenseEditorDialog(licenseStore, (OnlineLicense)currentLicense, false);
+            LicenseEditorDialog dialog = new LicenseEditorDialog(licenseStore, currentLicense, false);
             dialog.ShowDialog();
             this.UpdateOnlineAvailability();
             this.RefreshView();
